@@ -1,0 +1,10 @@
+namespace TellaRel.Audio
+{
+    /// <summary>
+    /// Ignore does nothing here.
+    /// </summary>
+    public class IOSMuteSwitch
+    {
+        public static void Ignore() { }
+    }
+}

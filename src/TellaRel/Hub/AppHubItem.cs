@@ -1,0 +1,19 @@
+using System;
+using TalreLin.Core.Enums.Ralvania;
+using TalreLin.Core.Models.Ralvania;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TellaRel.Hub
+{
+    /// <summary>
+    /// Hub entry that adds the carousel prefab used to display it.
+    /// </summary>
+    [Serializable]
+    public class AppHubItem : AppItem
+    {
+        [SerializeField]
+        private RadialCarouselItem prefab;
+        public RadialCarouselItem Prefab => prefab;
+    }
+}
