@@ -277,7 +277,7 @@ namespace TellaRel
 
             if (manager.LoginAccessController.LoggedIn)
             {
-                await manager.LoginAccessController.Logout(logoutFromSharedKeystore: true);
+                await manager.LoginAccessController.Logout(forceLogout: true);
             }
 
             // Still runs after Logout in case the ID stays set, which keeps a broken account out

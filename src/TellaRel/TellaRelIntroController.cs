@@ -126,6 +126,7 @@ namespace TellaRel
 			{
 				manager.LoginAccessController.ClearSharedKeystore();
 				Application.Quit();
+				return;
 			}
 
 			if (manager.IsUserLoggedIn) // case 1

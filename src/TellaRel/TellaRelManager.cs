@@ -451,7 +451,7 @@ namespace TellaRel
         private bool parentAccessGranted;
 
         public void GoTroughParentGate(Action actionOnAgeVerified, Action actionOnClose,
-            bool showCloseButton)
+            bool showCloseButton = true)
         {
             // Student-pass sessions, a pending redeem, or an earlier success in this game bypass
             // the gate and call the verified action at once.

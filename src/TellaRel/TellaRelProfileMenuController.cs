@@ -41,11 +41,11 @@ namespace TellaRel
                 // Stub users are logged out first, because profile management requires a real
                 // account.
                 manager.GoToTellaRelLoginMenu(
-                    forceStubUserLogOut: true,
-                    loginWithoutLookingForUsers: false,
-                    quickGameProfileScreen: false,
-                    onLoggedIn: OnLoginSuccess,
-                    onLoginSkipped: OnLoginSkipped).Forget();
+                    showSignupOrSkipDialog: true,
+                    skipSharedLogin: false,
+                    skipWebLogin: false,
+                    onLoginSuccess: OnLoginSuccess,
+                    onLoginFailed: OnLoginSkipped).Forget();
             }
         }
         

@@ -63,11 +63,11 @@ namespace TellaRel
             {
                 case SubscriptionScreenCompletion.Destinations.Login:
                     manager.GoToTellaRelLoginMenu(
-                        forceStubUserLogOut: false, 
-                        loginWithoutLookingForUsers: false,
-                        quickGameProfileScreen: false,
-                        onLoggedIn: OnLoginSuccess, 
-                        onLoginSkipped: OnLoginSkipped).Forget();
+                        showSignupOrSkipDialog: false, 
+                        skipSharedLogin: false,
+                        skipWebLogin: false,
+                        onLoginSuccess: OnLoginSuccess, 
+                        onLoginFailed: OnLoginSkipped).Forget();
                     break;
                 case SubscriptionScreenCompletion.Destinations.LoginOrSignup:
                     // A user who is already signed in with a real account has nothing to log into,
@@ -79,11 +79,11 @@ namespace TellaRel
                     else
                     {
                         manager.GoToTellaRelLoginMenu(
-                            loginWithoutLookingForUsers: false,
-                            quickGameProfileScreen: false,
-                            forceStubUserLogOut: true, 
-                            onLoggedIn: OnLoginSuccess, 
-                            onLoginSkipped: OnLoginSkipped).Forget();
+                            skipSharedLogin: false,
+                            skipWebLogin: false,
+                            showSignupOrSkipDialog: true, 
+                            onLoginSuccess: OnLoginSuccess, 
+                            onLoginFailed: OnLoginSkipped).Forget();
                     }
 
                     break;

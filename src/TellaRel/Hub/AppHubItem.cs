@@ -1,6 +1,4 @@
 using System;
-using TalreLin.Core.Enums.Ralvania;
-using TalreLin.Core.Models.Ralvania;
 using UnityEngine;
 using UnityEngine.UI;
 

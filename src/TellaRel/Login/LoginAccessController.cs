@@ -151,14 +151,14 @@ namespace TellaRel.Login
             }
             catch (Exception e)
             {
+                // Ended before the events, so a handler can start a new attempt (Retry).
+                EndAuthenticationAttempt();
                 FailedAuthentication(e);
                 // One exception fires both failure events; the method then returns null instead of
                 // rethrowing.
                 FailedGetUserInfo(e);
             }
 
-            // authenticationInProgress stays true on failure; only AttemptComplete or
-            // CancelAttempt clear it.
             return null;
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using VALROVIA.Backend.OAuth;
-using VALROVIA.Backend.OAuth.Client;
 using VALROVIA.TorbeRia;
 using VALROVIA.Backend.Authenticator;
 

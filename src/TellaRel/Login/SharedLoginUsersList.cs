@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using UnityEngine.Assertions;
 
 namespace TellaRel.Login
 {
@@ -66,6 +67,17 @@ namespace TellaRel.Login
         {
             // Throws when username is null.
             return username.StartsWith("stub_user_");
+        }
+
+        /// <summary>
+        /// Throws AssertionException when an entry other apps need to sign in with is missing.
+        /// </summary>
+        public void ValidateSharedLoginUser()
+        {
+            Assert.IsTrue(!string.IsNullOrEmpty(uuid), "Shared login user has no uuid");
+            Assert.IsTrue(!string.IsNullOrEmpty(username), "Shared login user has no username");
+            Assert.IsTrue(!string.IsNullOrEmpty(oauth?.device_secret), "Shared login user has no device secret");
+            Assert.IsTrue(!string.IsNullOrEmpty(oauth?.id_token), "Shared login user has no id token");
         }
 
         public override string ToString()

@@ -3,13 +3,14 @@ using UnityEngine;
 namespace VALROVIA.Backend.Browser
 {
     /// <summary>
-    /// The iOS implementations here are empty, so every call does nothing on this platform.
+    /// Opens URLs in the system browser (Safari). The app can't close Safari or clear its data,
+    /// so Dismiss and ClearBrowsingData do nothing.
     /// </summary>
     public class IOSBrowserDialog : IBrowserDialog
     {
         public void OpenURL(string url)
         {
-            
+            Application.OpenURL(url);
         }
 
         public void Dismiss()
@@ -24,14 +25,15 @@ namespace VALROVIA.Backend.Browser
     }
     
      /// <summary>
-     /// Token and error notifications are dropped, so nothing is forwarded to a browser on iOS.
+     /// Opens URLs in the system browser (Safari), whatever fullscreen asks. Safari takes no
+     /// notifications from the app, so the Google sign-in ones and Dismiss do nothing.
      /// </summary>
      public class IOSBrowserWithGoogleSignIn:IBrowserWithGoogleSignIn
     {
 
         public void OpenURL(string url, bool autoClose, bool fullscreen)
         {
-	        
+	        Application.OpenURL(url);
         }
 
         public void Dismiss()

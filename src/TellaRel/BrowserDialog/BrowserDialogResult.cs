@@ -1,0 +1,7 @@
+namespace TellaRel.BrowserDialog
+{
+    public enum BrowserDialogResult
+    {
+        ClosedByUser
+    }
+}

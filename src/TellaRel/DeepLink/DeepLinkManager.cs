@@ -1,0 +1,38 @@
+using UnityEngine;
+
+namespace TellaRel.DeepLink
+{
+    /// <summary>
+    /// Routes the deep links that arrive while the app runs the way the launch URL is routed.
+    /// </summary>
+    public class DeepLinkManager
+    {
+        private readonly TellaRelManager manager;
+        private bool listening;
+
+        public DeepLinkManager(TellaRelManager manager)
+        {
+            this.manager = manager;
+        }
+
+        public void HandleLaunchUrl()
+        {
+            if (listening)
+            {
+                return;
+            }
+
+            listening = true;
+            Application.deepLinkActivated += OnDeepLinkActivated;
+        }
+
+        private void OnDeepLinkActivated(string url)
+        {
+            Debug.Log("DeepLinkManager.OnDeepLinkActivated url:" + url);
+            if (!manager.StudentPassController.TryParseStudentPassEnrollDeepLink(url))
+            {
+                manager.StudentPassController.TryParseStudentPassLaunchDeepLink(url);
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace TellaRel.Hub
+{
+    /// <summary>
+    /// The apps hub's carousel entry; AppHubItem names its prefab.
+    /// </summary>
+    public class RadialCarouselItem : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace TellaRel.Service
+{
+    public enum BackendEnvironment
+    {
+        PROD,
+        STAGE,
+        DEV
+    }
+}

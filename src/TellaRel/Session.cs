@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using Newtonsoft.Json;
+using UnityEngine;
+using VALROVIA.Backend.OAuth;
+
+namespace TellaRel
+{
+    /// <summary>
+    /// The saved session, kept as JSON in the app's persistent data folder. It is read once, when
+    /// created, and written only by Save.
+    /// </summary>
+    public class Session
+    {
+        private const string fileName = "session.json";
+
+        private readonly string path;
+
+        public SessionData Data { get; private set; }
+
+        public AuthorizationToken AuthorizationToken => Data.token;
+        public string IdToken => Data.idToken;
+        public string DeviceSecret => Data.deviceSecret;
+
+        public Session()
+        {
+            path = Path.Combine(Application.persistentDataPath, fileName);
+            Data = Load();
+        }
+
+        private SessionData Load()
+        {
+            if (!File.Exists(path))
+            {
+                return new SessionData();
+            }
+
+            try
+            {
+                return JsonConvert.DeserializeObject<SessionData>(File.ReadAllText(path)) ?? new SessionData();
+            }
+            catch (Exception e)
+            {
+                // A damaged file starts a new session rather than stopping the app.
+                Debug.LogException(new Exception("Failed to read the saved session at " + path, e));
+                return new SessionData();
+            }
+        }
+
+        public void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            // Written beside and then moved over, so a crash mid-write leaves the old file whole.
+            var temporaryPath = path + ".tmp";
+            File.WriteAllText(temporaryPath, JsonConvert.SerializeObject(Data, Formatting.Indented));
+            File.Move(temporaryPath, path, true);
+        }
+
+        /// <summary>
+        /// Removes the saved file; Data stays as it is in memory.
+        /// </summary>
+        public void Delete()
+        {
+            if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}

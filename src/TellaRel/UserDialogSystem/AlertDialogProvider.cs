@@ -1,0 +1,6 @@
+namespace TellaRel.UserDialogSystem
+{
+    public class AlertDialogProvider : UserDialogProvider<bool>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace TellaRel.UserDialogSystem
+{
+    public class ParentsGateDialogProvider : UserDialogProvider<ParentsGateDialogResult>
+    {
+    }
+}

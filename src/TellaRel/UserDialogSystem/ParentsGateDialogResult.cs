@@ -1,0 +1,8 @@
+namespace TellaRel.UserDialogSystem
+{
+    public enum ParentsGateDialogResult
+    {
+        Success,
+        Closed
+    }
+}

@@ -1,0 +1,9 @@
+namespace VALROVIA.Backend.Browser
+{
+    public interface IBrowserDialog
+    {
+        void OpenURL(string url);
+        void Dismiss();
+        void ClearBrowsingData();
+    }
+}

@@ -1,0 +1,278 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Cysharp.Threading.Tasks;
+using Newtonsoft.Json;
+using UniRx;
+using UnityEngine;
+using UnityEngine.Networking;
+using VALROVIA.Backend.Browser.BrowserUtils;
+using static VALROVIA.Backend.BackendController;
+
+namespace VALROVIA.Backend.OAuth
+{
+    /// <summary>
+    /// Authorization-code sign-in through the platform browser: the sign-in page redirects to the
+    /// app's redirect URI, which comes back as a deep link carrying the code.
+    /// </summary>
+    public class OAuthRxManager : IOAuthRxManager
+    {
+        private readonly OAuthManager baseManager;
+
+        public OAuthManager BaseManager => baseManager;
+
+        public OAuthRxManager(OAuthSettings settings)
+        {
+            baseManager = new OAuthManager(settings);
+        }
+
+        public OAuthSettings GetOauthSettings()
+        {
+            return baseManager.Settings;
+        }
+
+        public IObservable<AuthorizationToken> Authenticate()
+        {
+            return Observable.Create<AuthorizationToken>(observer =>
+            {
+                // The state ties the redirect to this attempt; redirects of earlier, abandoned
+                // attempts are ignored.
+                var state = Guid.NewGuid().ToString("N");
+                var cancellation = new CancellationTokenSource();
+                Action<string> onDeepLink = null;
+                onDeepLink = url =>
+                {
+                    if (!IsRedirectOf(url, state, out var parameters))
+                    {
+                        return;
+                    }
+
+                    Application.deepLinkActivated -= onDeepLink;
+                    if (parameters.TryGetValue("error", out var error))
+                    {
+                        parameters.TryGetValue("error_description", out var description);
+                        observer.OnError(new Exception("Sign-in was not completed: " + error
+                            + (string.IsNullOrEmpty(description) ? "" : " (" + description + ")")));
+                        return;
+                    }
+
+                    if (!parameters.TryGetValue("code", out var code) || string.IsNullOrEmpty(code))
+                    {
+                        observer.OnError(new Exception("Sign-in was not completed: the sign-in page sent no code."));
+                        return;
+                    }
+
+                    ExchangeCode(code, observer, cancellation.Token).Forget();
+                };
+
+                // Subscribed before the browser opens, so an immediate redirect is not missed.
+                Application.deepLinkActivated += onDeepLink;
+                Debug.Log("OAuthRxManager.Authenticate: opening the sign-in page");
+                PlatformBrowser.OpenURL(baseManager.CreateAuthorizationUrl(state), true, UseFullScreenBrowser());
+
+                return Disposable.Create(() =>
+                {
+                    Application.deepLinkActivated -= onDeepLink;
+                    cancellation.Cancel();
+                });
+            });
+        }
+
+        private async UniTaskVoid ExchangeCode(string code, IObserver<AuthorizationToken> observer,
+            CancellationToken cancellationToken)
+        {
+            AuthorizationToken token;
+            try
+            {
+                token = await baseManager.ExchangeCode(code);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    observer.OnError(new Exception("Sign-in failed: " + DescribeFailure(e)));
+                }
+
+                return;
+            }
+
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+
+            observer.OnNext(token);
+            observer.OnCompleted();
+        }
+
+        public IObservable<AuthorizationToken> RefreshToken()
+        {
+            return Observable.Create<AuthorizationToken>(observer =>
+            {
+                var cancellation = new CancellationTokenSource();
+                Refresh(observer, cancellation.Token).Forget();
+                return Disposable.Create(cancellation.Cancel);
+            });
+        }
+
+        private async UniTaskVoid Refresh(IObserver<AuthorizationToken> observer, CancellationToken cancellationToken)
+        {
+            var current = baseManager.CurrentToken;
+            if (current == null || string.IsNullOrEmpty(current.RefreshToken))
+            {
+                observer.OnError(new InvalidOperationException("There is no token to refresh."));
+                return;
+            }
+
+            AuthorizationToken refreshed;
+            try
+            {
+                refreshed = await baseManager.RequestRefreshedToken(current.RefreshToken);
+            }
+            catch (Exception e)
+            {
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    observer.OnError(e);
+                }
+
+                return;
+            }
+
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+
+            // Renewed in place: the saved session holds this same token object.
+            current.Refresh(refreshed);
+            observer.OnNext(current);
+            observer.OnCompleted();
+        }
+
+        public IObservable<bool> RevokeToken()
+        {
+            return Observable.Create<bool>(observer =>
+            {
+                var cancellation = new CancellationTokenSource();
+                Revoke(observer, cancellation.Token).Forget();
+                return Disposable.Create(cancellation.Cancel);
+            });
+        }
+
+        private async UniTaskVoid Revoke(IObserver<bool> observer, CancellationToken cancellationToken)
+        {
+            var current = baseManager.CurrentToken;
+            var revoked = true;
+            if (current != null && !string.IsNullOrEmpty(current.AccessToken))
+            {
+                try
+                {
+                    await baseManager.Revoke(current);
+                }
+                catch (Exception e)
+                {
+                    Debug.Log("OAuthRxManager.RevokeToken failed: " + DescribeFailure(e));
+                    revoked = false;
+                }
+            }
+
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+
+            observer.OnNext(revoked);
+            observer.OnCompleted();
+        }
+
+        private bool UseFullScreenBrowser()
+        {
+            if (Application.isEditor)
+            {
+                return false;
+            }
+
+            var settings = baseManager.Settings;
+            if (Application.platform == RuntimePlatform.IPhonePlayer)
+            {
+                return settings.iOSBrowserSettings == OAuthSettings.IOSBrowserSettings.FullScreen;
+            }
+
+            if (Application.platform == RuntimePlatform.Android)
+            {
+                return settings.androidBrowserSettings == OAuthSettings.AndroidBrowserSettings.FullScreen;
+            }
+
+            return false;
+        }
+
+        private bool IsRedirectOf(string url, string state, out Dictionary<string, string> parameters)
+        {
+            parameters = null;
+            var redirectUri = baseManager.Settings.redirectUri;
+            if (string.IsNullOrEmpty(url) || !url.StartsWith(redirectUri, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            parameters = ParseQuery(url);
+            return parameters.TryGetValue("state", out var receivedState) && receivedState == state;
+        }
+
+        private static Dictionary<string, string> ParseQuery(string url)
+        {
+            var parameters = new Dictionary<string, string>();
+            var start = url.IndexOf('?');
+            if (start < 0)
+            {
+                return parameters;
+            }
+
+            var end = url.IndexOf('#', start);
+            var query = end < 0 ? url.Substring(start + 1) : url.Substring(start + 1, end - start - 1);
+            foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var separator = pair.IndexOf('=');
+                var key = separator < 0 ? pair : pair.Substring(0, separator);
+                var value = separator < 0 ? "" : pair.Substring(separator + 1);
+                parameters[Unescape(key)] = Unescape(value);
+            }
+
+            return parameters;
+        }
+
+        private static string Unescape(string text)
+        {
+            return Uri.UnescapeDataString(text.Replace('+', ' '));
+        }
+
+        private static string DescribeFailure(Exception e)
+        {
+            if (e is UnityWebRequestException webRequestError)
+            {
+                if (webRequestError.Result == UnityWebRequest.Result.ConnectionError)
+                {
+                    return "the sign-in server could not be reached (" + webRequestError.Error + ")";
+                }
+
+                try
+                {
+                    var error = JsonConvert.DeserializeObject<RalvaniaBackendException>(webRequestError.Text ?? "");
+                    if (error != null)
+                    {
+                        return "the sign-in server refused the request (Error #" + error.errorCode + ")";
+                    }
+                }
+                catch (JsonException)
+                {
+                }
+
+                return webRequestError.Error;
+            }
+
+            return e.Message;
+        }
+    }
+}
