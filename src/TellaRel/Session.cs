@@ -49,11 +49,34 @@ namespace TellaRel
 
         public void Save()
         {
+            Data.userId = SavedUserId();
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             // Written beside and then moved over, so a crash mid-write leaves the old file whole.
             var temporaryPath = path + ".tmp";
             File.WriteAllText(temporaryPath, JsonConvert.SerializeObject(Data, Formatting.Indented));
             File.Move(temporaryPath, path, true);
+        }
+
+        /// <summary>
+        /// The saved session names the user of its token, and no user once the token is cleared
+        /// (logout), so a stored user id means "signed in when last saved".
+        /// </summary>
+        private string SavedUserId()
+        {
+            if (string.IsNullOrEmpty(Data.token?.AccessToken))
+            {
+                return string.Empty;
+            }
+
+            try
+            {
+                return JWTTokenDecoder.ExtractUserIDFromToken(Data.token.AccessToken);
+            }
+            catch (Exception)
+            {
+                // Not a JWT (e.g. a stand-in controller's token): the id is left as it was.
+                return Data.userId;
+            }
         }
 
         /// <summary>

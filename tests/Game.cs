@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BackendStandIn;
+using Cysharp.Threading.Tasks;
+using TellaRel;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Starts the program as the example does (scenes, TellaRelIntro, the player loop) against an
+    /// in-process backend stand-in on a free port; the settings file is copied with that port.
+    /// </summary>
+    public sealed class Game : IDisposable
+    {
+        private readonly string resources = TempFolder();
+
+        public Game(string account = "alice", Func<string, string> editSettings = null)
+        {
+            Backend = BackendServer.Start(0, account);
+            foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Resources"), "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(resources, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "Resources"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                var text = File.ReadAllText(file).Replace("127.0.0.1:5080", "127.0.0.1:" + Backend.Port);
+                File.WriteAllText(target, Path.GetFileName(file) == "TellaRelProductSettings.json" && editSettings != null ? editSettings(text) : text);
+            }
+        }
+
+        public BackendServer Backend { get; }
+        public string DataPath { get; } = TempFolder();
+        public List<string> Log { get; } = new List<string>();
+        public TellaRelManager Manager => TellaRelManager.Instance;
+
+        /// <summary>Starts (or restarts) the app with the same data folder.</summary>
+        public Game Start(string url = "", Action beforeLoad = null)
+        {
+            EngineHost.Reset(DataPath, resources);
+            Application.logMessageReceived += (condition, stackTrace, type) => Log.Add(condition);
+            Application.absoluteURL = url;
+            beforeLoad?.Invoke();
+            Example.Scenes.Register();
+            SceneManager.LoadSceneAsync("TellaRelIntro");
+            return this;
+        }
+
+        public void Until(Func<bool> condition, string what, float seconds = 60f)
+        {
+            Assert.True(EngineHost.RunUntil(condition, seconds), "timed out waiting for " + what);
+        }
+
+        public bool Logged(string text) => Log.Any(line => line.Contains(text));
+
+        public bool SceneLoaded(string name) => SceneManager.GetAllScenes().Any(scene => scene.name == name);
+
+        public Button Button(string name) => Object.FindObjectsOfType<Button>().FirstOrDefault(button => button.gameObject.name == name);
+
+        public string Text(string name) => Object.FindObjectsOfType<Text>().FirstOrDefault(text => text.gameObject.name == name)?.text;
+
+        public void Click(string name)
+        {
+            Until(() => Button(name) != null, "button " + name);
+            Button(name).onClick.Invoke();
+        }
+
+        /// <summary>Runs the loop until the task ends; returns what it threw, or null.</summary>
+        public Exception Await(UniTask task, Action whileWaiting = null)
+        {
+            Exception error = null;
+            var done = false;
+            async UniTaskVoid Run()
+            {
+                try
+                {
+                    await task;
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                done = true;
+            }
+            Run().Forget();
+            Until(() =>
+            {
+                whileWaiting?.Invoke();
+                return done;
+            }, "the task");
+            return error;
+        }
+
+        public void Dispose()
+        {
+            Backend.Dispose();
+        }
+
+        private static string TempFolder()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}
