@@ -31,7 +31,7 @@ namespace Example
                 }
             }
 
-            var dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Security");
+            var dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Security");
             Directory.CreateDirectory(dataPath);
             EngineHost.Reset(dataPath);
             Application.absoluteURL = url;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BackendStandIn;
 using Cysharp.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using TellaRel;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -23,7 +24,7 @@ namespace Security.Tests
     {
         private readonly string resources = TempFolder();
 
-        public Game(string account = "alice", Func<string, string> editSettings = null)
+        public Game(string account = "alice")
         {
             Backend = BackendServer.Start(0, account);
             foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Resources"), "*", SearchOption.AllDirectories))
@@ -31,8 +32,24 @@ namespace Security.Tests
                 var target = Path.Combine(resources, Path.GetRelativePath(Path.Combine(AppContext.BaseDirectory, "Resources"), file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 var text = File.ReadAllText(file).Replace("127.0.0.1:5080", "127.0.0.1:" + Backend.Port);
-                File.WriteAllText(target, Path.GetFileName(file) == "TellaRelProductSettings.json" && editSettings != null ? editSettings(text) : text);
+                File.WriteAllText(target, text);
             }
+        }
+
+        /// <summary>Changes the shipped settings for the next start.</summary>
+        public void EditSettings(Func<string, string> edit)
+        {
+            var path = Path.Combine(resources, "TellaRelProductSettings.json");
+            File.WriteAllText(path, edit(File.ReadAllText(path)));
+        }
+
+        /// <summary>Changes the saved session (as an older run or another clock would have left it).</summary>
+        public void EditSession(Action<JObject> edit)
+        {
+            var path = Path.Combine(DataPath, "session.json");
+            var session = JObject.Parse(File.ReadAllText(path));
+            edit(session);
+            File.WriteAllText(path, session.ToString());
         }
 
         public BackendServer Backend { get; }
@@ -95,6 +112,12 @@ namespace Security.Tests
                 return done;
             }, "the task");
             return error;
+        }
+
+        public Exception Await<T>(UniTask<T> task, Action whileWaiting = null)
+        {
+            async UniTask Discard() => await task;
+            return Await(Discard(), whileWaiting);
         }
 
         public void Dispose()
