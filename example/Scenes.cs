@@ -13,11 +13,9 @@ using valrovia.ViewSystem;
 
 namespace Example
 {
-    /// <summary>
-    /// The scenes' content and the SceneTransitioner prefab as the editor would have saved them.
-    /// Views start hidden; their controllers show them. Texts and buttons carry short names,
-    /// which the console prints and `click` takes.
-    /// </summary>
+    // The scenes' content and the SceneTransitioner prefab as the editor would have saved them. Views
+    // start hidden; their controllers show them. Texts and buttons carry short names, which the
+    // console prints and `click` takes.
     public static class Scenes
     {
         public static void Register()
@@ -35,16 +33,14 @@ namespace Example
         private static void BuildIntro()
         {
             // The spinner and the dialogs are children of the manager, which outlives every scene.
-            var root = Node("TellaRelManager").transform;
-            var manager = root.gameObject.AddComponent<TellaRelManager>();
-            root.gameObject.AddComponent<TellaRelBootstrap>();
+            var root = Node("TellaRelManager");
+            var manager = root.AddComponent<TellaRelManager>();
+            root.AddComponent<TellaRelBootstrap>();
             var unaffectedScenes = ScriptableObject.CreateInstance<QuickMenuLauncherUnaffectedScenes>();
             unaffectedScenes.scenes = new List<string>();
-            Set(root.gameObject.AddComponent<QuickGameProfileMenuLauncher>(), ("tellaRelUnaffectedScenes", unaffectedScenes));
-            root.gameObject.AddComponent<LoginAccessCrashReporterMetadata>();
-            Set(manager,
-                ("spinnerView", Spinner(root)),
-                ("userDialogManager", UserDialogs(root)));
+            Set(root.AddComponent<QuickGameProfileMenuLauncher>(), ("tellaRelUnaffectedScenes", unaffectedScenes));
+            root.AddComponent<LoginAccessCrashReporterMetadata>();
+            Set(manager, ("spinnerView", Spinner(manager)), ("userDialogManager", UserDialogs(manager)));
 
             var intro = Node("TellaRelIntro").AddComponent<TellaRelIntroController>();
             Set(intro, ("loadingScreen", LoadingScreen(intro)));
@@ -57,23 +53,20 @@ namespace Example
             var (login, loginView) = AddScreen<LoginScreenController, LoginScreenView>(menu, "Login");
             AddText(loginView, "Browser", "Sign in with the browser");
             Set(loginView,
-                ("retryButton", Inactive(AddButton(loginView, "Retry"))),
-                ("cancelButton", Inactive(AddButton(loginView, "CancelLogin"))),
+                ("retryButton", Inactive(Add<Button>(loginView, "Retry"))),
+                ("cancelButton", Inactive(Add<Button>(loginView, "CancelLogin"))),
                 ("message", Inactive(AddText(loginView, "Error"))),
                 ("spinner", Spinning(loginView, "LoginSpinner")));
 
             var (sharedLogin, sharedLoginView) = AddScreen<SharedLoginScreenViewController, SharedLoginScreenView>(menu, "SharedLogin");
             Set(sharedLoginView,
-                ("continueButton", Inactive(AddButton(sharedLoginView, "Continue"))),
-                ("dontUseAccountButton", Inactive(AddButton(sharedLoginView, "DontUseAccount"))),
+                ("continueButton", Inactive(Add<Button>(sharedLoginView, "Continue"))),
+                ("dontUseAccountButton", Inactive(Add<Button>(sharedLoginView, "DontUseAccount"))),
                 ("loggedInLabel", Inactive(AddText(sharedLoginView, "LoggedInAs", "Signed in on this device as"))),
                 ("username", Inactive(AddText(sharedLoginView, "Username"))),
                 ("spinner", Spinning(sharedLoginView, "SharedLoginSpinner")));
 
-            Set(menu,
-                ("loadingScreen", LoadingScreen(menu)),
-                ("loginScreen", login),
-                ("sharedLoginScreen", sharedLogin));
+            Set(menu, ("loadingScreen", LoadingScreen(menu)), ("loginScreen", login), ("sharedLoginScreen", sharedLogin));
         }
 
         private static void BuildSubscriptionMenu()
@@ -82,28 +75,22 @@ namespace Example
             var (subscription, view) = AddScreen<SubscriptionScreenController, SubscriptionScreenView>(menu, "Subscription");
             AddText(view, "Offer", "A subscription is needed to play.");
             Set(view,
-                ("loginButton", AddButton(view, "Login")),
-                ("loginOrSignupButton", AddButton(view, "LoginOrSignup")),
-                ("gameButton", Inactive(AddButton(view, "Game"))));
-            Set(menu,
-                ("loadingScreen", LoadingScreen(menu)),
-                ("subscriptionScreen", subscription));
+                ("loginButton", Add<Button>(view, "Login")),
+                ("loginOrSignupButton", Add<Button>(view, "LoginOrSignup")),
+                ("gameButton", Inactive(Add<Button>(view, "Game"))));
+            Set(menu, ("loadingScreen", LoadingScreen(menu)), ("subscriptionScreen", subscription));
         }
 
         private static void BuildGameMenu()
         {
             var menu = Node("TellaRelGameMenu").AddComponent<TellaRelProfileMenuController>();
-            Set(menu,
-                ("loadingScreen", LoadingScreen(menu)),
-                ("gameProfileScreen", ProfileScreen(menu)));
+            Set(menu, ("loadingScreen", LoadingScreen(menu)), ("gameProfileScreen", ProfileScreen(menu)));
         }
 
         private static void BuildQuickGameMenu()
         {
             var menu = Node("TellaRelQuickGameMenu").AddComponent<TellaRelQuickGameMenuController>();
-            Set(menu,
-                ("gameProfileScreen", ProfileScreen(menu)),
-                ("goBackButton", AddButton(menu, "Back")));
+            Set(menu, ("gameProfileScreen", ProfileScreen(menu)), ("goBackButton", Add<Button>(menu, "Back")));
         }
 
         private static GameObject BuildSceneTransitioner()
@@ -115,18 +102,18 @@ namespace Example
 
         private static SpinnerView Spinner(Component parent)
         {
-            var spinner = Node("Spinner", parent).AddComponent<SpinnerView>();
+            var spinner = Add<SpinnerView>(parent, "Spinner");
             AddText(spinner, "Busy", "Please wait");
             return spinner;
         }
 
         private static UserDialogManager UserDialogs(Component parent)
         {
-            var dialogs = Node("UserDialogs", parent).AddComponent<UserDialogManager>();
+            var dialogs = Add<UserDialogManager>(parent, "UserDialogs");
 
             var alert = AddDialog<AlertDialogProvider, AlertDialog>(dialogs, "Alert");
-            var ok = AddButton(alert, "Ok");
-            var cancel = AddButton(alert, "Cancel");
+            var ok = Add<Button>(alert, "Ok");
+            var cancel = Add<Button>(alert, "Cancel");
             Set(alert,
                 ("title", AddText(alert, "Title")),
                 ("message", AddText(alert, "Message")),
@@ -139,9 +126,7 @@ namespace Example
             Set(parentsGate, ("parentGate", ParentGate(parentsGate)));
 
             var browser = AddDialog<BrowserDialogProvider, BrowserDialog>(dialogs, "Browser");
-            Set(browser,
-                ("closeButton", AddButton(browser, "Done")),
-                ("spinnerScreen", Spinning(browser, "BrowserSpinner")));
+            Set(browser, ("closeButton", Add<Button>(browser, "Done")), ("spinnerScreen", Spinning(browser, "BrowserSpinner")));
 
             return dialogs;
         }
@@ -151,21 +136,21 @@ namespace Example
             var gate = AddView<ParentGateView>(parent, "ParentGate");
             Set(gate,
                 ("instruction", AddText(gate, "Instruction")),
-                ("closeButton", AddButton(gate, "Close")),
+                ("closeButton", Add<Button>(gate, "Close")),
                 ("buttons", new[] { "Blue", "Red", "Green" }.Select(color => AddParentGateButton(gate, color)).ToArray()));
             return gate;
         }
 
         private static ParentGateButton AddParentGateButton(Component parent, string name)
         {
-            var button = AddButton(parent, name);
+            var button = Add<Button>(parent, name);
             var gateButton = button.gameObject.AddComponent<ParentGateButton>();
             Set(gateButton,
                 ("button", button),
-                ("shape", Node("Shape", button).AddComponent<Image>()),
-                ("background", Node("Background", button).AddComponent<Image>()),
-                ("embossShadow", Node("EmbossShadow", button).AddComponent<Image>()),
-                ("embossHighlight", Node("EmbossHighlight", button).AddComponent<Image>()));
+                ("shape", Add<Image>(button, "Shape")),
+                ("background", Add<Image>(button, "Background")),
+                ("embossShadow", Add<Image>(button, "EmbossShadow")),
+                ("embossHighlight", Add<Image>(button, "EmbossHighlight")));
             return gateButton;
         }
 
@@ -173,26 +158,22 @@ namespace Example
         {
             var (profiles, view) = AddScreen<ProfileScreenController, ProfileScreenView>(parent, "Profile");
             AddText(view, "Profiles", "Who is playing?");
-            Set(view,
-                ("profileButtons", Node("ProfileButtons", view).transform),
-                ("logoutButton", AddButton(view, "Logout")));
+            Set(view, ("profileButtons", Node("ProfileButtons", view).transform), ("logoutButton", Add<Button>(view, "Logout")));
             return profiles;
         }
 
         private static LoadingScreenController LoadingScreen(Component parent)
         {
-            var loading = Node("LoadingScreen", parent).AddComponent<LoadingScreenController>();
+            var loading = Add<LoadingScreenController>(parent, "LoadingScreen");
             Set(loading, ("screen", Spinning(loading, "LoadingView")));
             return loading;
         }
 
-        /// <summary>
-        /// A screen's controller with its hidden view as a child.
-        /// </summary>
+        // A screen's controller with its hidden view as a child.
         private static (TController, TView) AddScreen<TController, TView>(Component parent, string name)
             where TController : ScreenController where TView : View
         {
-            var controller = Node(name + "Screen", parent).AddComponent<TController>();
+            var controller = Add<TController>(parent, name + "Screen");
             var view = AddView<TView>(controller, name + "View");
             Set(controller, ("screen", view));
             return (controller, view);
@@ -201,15 +182,13 @@ namespace Example
         private static TDialog AddDialog<TProvider, TDialog>(Component parent, string name)
             where TProvider : Component where TDialog : View
         {
-            var provider = Node(name + "Provider", parent).AddComponent<TProvider>();
+            var provider = Add<TProvider>(parent, name + "Provider");
             var dialog = AddView<TDialog>(provider, name + "Dialog");
             Set(provider, ("dialog", dialog));
             return dialog;
         }
 
-        /// <summary>
-        /// A hidden view with a "Loading" text.
-        /// </summary>
+        // A hidden view with a "Loading" text.
         private static View Spinning(Component parent, string name)
         {
             var view = AddView<View>(parent, name);
@@ -219,30 +198,26 @@ namespace Example
 
         private static T AddView<T>(Component parent, string name) where T : View
         {
-            var view = Node(name, parent).AddComponent<T>();
-            view.gameObject.SetActive(false);
-            return view;
+            return Inactive(Add<T>(parent, name));
         }
 
         private static Text AddText(Component parent, string name, string text = "")
         {
-            var label = Node(name, parent).AddComponent<Text>();
+            var label = Add<Text>(parent, name);
             label.text = text;
             return label;
         }
 
-        private static Button AddButton(Component parent, string name)
-        {
-            return Node(name, parent).AddComponent<Button>();
-        }
-
-        /// <summary>
-        /// For parts that their view's Start hides anyway, so they don't show for a frame.
-        /// </summary>
+        // For parts that their view's Start hides anyway, so they don't show for a frame.
         private static T Inactive<T>(T component) where T : Component
         {
             component.gameObject.SetActive(false);
             return component;
+        }
+
+        private static T Add<T>(Component parent, string name) where T : Component
+        {
+            return Node(name, parent).AddComponent<T>();
         }
 
         private static GameObject Node(string name, Component parent = null)
@@ -256,9 +231,7 @@ namespace Example
             return node;
         }
 
-        /// <summary>
-        /// Sets serialized fields, as the editor does when it saves a scene.
-        /// </summary>
+        // Sets serialized fields, as the editor does when it saves a scene.
         private static void Set(Component component, params (string field, object value)[] fields)
         {
             foreach (var (field, value) in fields)

@@ -1,5 +1,7 @@
-// Stand-in for the maker's Ralvania.Profiles library, which can't be had here: a player profile.
+// Stand-in for the maker's Ralvania.Profiles and Ralvania.Profiles.Session libraries, which can't be had here: a player profile, its game session.
+using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
+using UnityEngine;
 
 namespace Ralvania.Profiles
 {
@@ -9,11 +11,9 @@ namespace Ralvania.Profiles
         string Name { get; }
     }
 
-    /// <summary>
-    /// new Profile() is the placeholder profile "auto" used before a real one is chosen.
-    /// </summary>
     public class Profile : IProfile
     {
+        // The placeholder profile "auto", used before a real one is chosen.
         public Profile() : this("auto", string.Empty)
         {
         }
@@ -28,9 +28,64 @@ namespace Ralvania.Profiles
         public string Id { get; }
         public string Name { get; }
 
-        public override string ToString()
+        public override string ToString() => $"Profile {Id} ({Name})";
+    }
+}
+
+namespace Ralvania.Profiles.Session
+{
+    public interface IProfileSession
+    {
+        IProfile Profile { get; }
+        UniTask TearDown();
+    }
+
+    public interface IProfileSessionManager
+    {
+        IProfileSession GetCurrent();
+        UniTask Start(IProfile profile);
+        UniTask Quit(IProfile profile);
+    }
+
+    // One session at a time: Start makes it current (in place of one still running); Quit or TearDown ends it.
+    public class ProfileSessionManager : IProfileSessionManager
+    {
+        private ProfileSession current;
+
+        public IProfileSession GetCurrent() => current;
+
+        public UniTask Start(IProfile profile)
         {
-            return $"Profile {Id} ({Name})";
+            Debug.Log("Start game session for profile " + profile.Id);
+            current = new ProfileSession(this, profile);
+            return UniTask.CompletedTask;
+        }
+
+        public UniTask Quit(IProfile profile)
+        {
+            if (current != null)
+            {
+                Debug.Log("Quit game session for profile " + (profile ?? current.Profile).Id);
+                current = null;
+            }
+
+            return UniTask.CompletedTask;
+        }
+
+        private class ProfileSession(ProfileSessionManager manager, IProfile profile) : IProfileSession
+        {
+            public IProfile Profile => profile;
+
+            public UniTask TearDown()
+            {
+                if (manager.current == this)
+                {
+                    Debug.Log("Tear down game session for profile " + Profile.Id);
+                    manager.current = null;
+                }
+
+                return UniTask.CompletedTask;
+            }
         }
     }
 }

@@ -7,22 +7,14 @@ namespace UniRx
     {
         public static IDisposable Empty => System.Reactive.Disposables.Disposable.Empty;
 
-        public static IDisposable Create(Action dispose)
-        {
-            return System.Reactive.Disposables.Disposable.Create(dispose);
-        }
+        public static IDisposable Create(Action dispose) => System.Reactive.Disposables.Disposable.Create(dispose);
     }
 
-    /// <summary>
-    /// Holds one disposable at a time; assigning another does not dispose the previous one. Once
-    /// disposed, whatever is assigned is disposed at once.
-    /// </summary>
+    // Assigning does not dispose the previous disposable; once disposed, whatever is assigned is disposed at once.
     public sealed class MultipleAssignmentDisposable : IDisposable
     {
         private readonly System.Reactive.Disposables.MultipleAssignmentDisposable inner =
             new System.Reactive.Disposables.MultipleAssignmentDisposable();
-
-        public bool IsDisposed => inner.IsDisposed;
 
         public IDisposable Disposable
         {
@@ -30,9 +22,6 @@ namespace UniRx
             set => inner.Disposable = value;
         }
 
-        public void Dispose()
-        {
-            inner.Dispose();
-        }
+        public void Dispose() => inner.Dispose();
     }
 }

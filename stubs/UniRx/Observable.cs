@@ -11,19 +11,7 @@ namespace UniRx
             return System.Reactive.Linq.Observable.Create(subscribe);
         }
 
-        public static IObservable<T> Return<T>(T value)
-        {
-            return System.Reactive.Linq.Observable.Return(value, System.Reactive.Concurrency.Scheduler.Immediate);
-        }
-
-        public static IObservable<T> Throw<T>(Exception error)
-        {
-            return System.Reactive.Linq.Observable.Throw<T>(error, System.Reactive.Concurrency.Scheduler.Immediate);
-        }
-
-        /// <summary>
-        /// True when the application is paused, false when it resumes, from the engine's pause event.
-        /// </summary>
+        // True when the application is paused, false when it resumes.
         public static IObservable<bool> EveryApplicationPause()
         {
             return System.Reactive.Linq.Observable.Create<bool>(observer =>

@@ -22,15 +22,7 @@ namespace UniRx
             return System.ObservableExtensions.Subscribe(source, onNext, onCompleted);
         }
 
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError,
-            Action onCompleted)
-        {
-            return System.ObservableExtensions.Subscribe(source, onNext, onError, onCompleted);
-        }
-
-        /// <summary>
-        /// Subscribes an AsyncSubject to the source; awaiting it gives the last value at completion.
-        /// </summary>
+        // Awaiting the subject gives the source's last value at completion.
         public static AsyncSubject<T> GetAwaiter<T>(this IObservable<T> source)
         {
             var subject = new AsyncSubject<T>();
@@ -41,9 +33,7 @@ namespace UniRx
 
     public static class DisposableExtensions
     {
-        /// <summary>
-        /// Disposes when the component's GameObject is destroyed (at once if it is gone already).
-        /// </summary>
+        // Disposes when the component's GameObject is destroyed (at once if it is gone already).
         public static T AddTo<T>(this T disposable, Component component) where T : IDisposable
         {
             if (component == null)

@@ -1,18 +1,16 @@
-// Stand-in for Cysharp's UniTask (the package can't be had here): an awaitable async return type over a Task.
+// Stand-in for Cysharp's UniTask (the package can't be had here): awaitables over a Task; Delay and WaitUntil run on the engine's player loop.
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks.CompilerServices;
+using UnityEngine;
 
 namespace Cysharp.Threading.Tasks
 {
-    /// <summary>
-    /// A UniTask hands on to a Task; awaiting it captures the SynchronizationContext, so code
-    /// awaiting on the engine's main thread resumes there. The default value is a completed task.
-    /// </summary>
+    // Awaiting resumes on the awaiting code's SynchronizationContext. The default value is completed.
     [AsyncMethodBuilder(typeof(AsyncUniTaskMethodBuilder))]
-    public readonly partial struct UniTask
+    public readonly struct UniTask
     {
         private readonly Task task;
 
@@ -21,29 +19,12 @@ namespace Cysharp.Threading.Tasks
             this.task = task;
         }
 
-        internal Task AsTask()
-        {
-            return task ?? Task.CompletedTask;
-        }
+        internal Task AsTask() => task ?? Task.CompletedTask;
 
-        public Awaiter GetAwaiter()
-        {
-            return new Awaiter(task);
-        }
+        public TaskAwaiter GetAwaiter() => AsTask().GetAwaiter();
 
-        /// <summary>
-        /// Completes with true when the task was cancelled and with false when it ran to the end;
-        /// any other failure is still thrown.
-        /// </summary>
-        public UniTask<bool> SuppressCancellationThrow()
-        {
-            if (task == null)
-            {
-                return UniTask.FromResult(false);
-            }
-
-            return new UniTask<bool>(Suppress(task));
-        }
+        // True when cancelled, false when it ran to the end; other failures are still thrown.
+        public UniTask<bool> SuppressCancellationThrow() => new UniTask<bool>(Suppress(AsTask()));
 
         private static async Task<bool> Suppress(Task task)
         {
@@ -58,37 +39,32 @@ namespace Cysharp.Threading.Tasks
             }
         }
 
-        public readonly struct Awaiter : ICriticalNotifyCompletion
+        public static UniTask CompletedTask => default(UniTask);
+
+        public static UniTask<T> FromResult<T>(T value) => new UniTask<T>(Task.FromResult(value));
+
+        // Checks the predicate once per frame, from the next frame on.
+        public static UniTask WaitUntil(Func<bool> predicate)
         {
-            private readonly Task task;
+            return new UniTask(PlayerLoopPromise.Run(predicate, CancellationToken.None));
+        }
 
-            internal Awaiter(Task task)
-            {
-                this.task = task;
-            }
+        public static UniTask Delay(int millisecondsDelay, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update,
+            CancellationToken cancellationToken = default)
+        {
+            return Delay(TimeSpan.FromMilliseconds(millisecondsDelay), delayTiming, cancellationToken);
+        }
 
-            public bool IsCompleted => task == null || task.IsCompleted;
-
-            public void GetResult()
-            {
-                task?.GetAwaiter().GetResult();
-            }
-
-            public void OnCompleted(Action continuation)
-            {
-                (task ?? Task.CompletedTask).GetAwaiter().OnCompleted(continuation);
-            }
-
-            public void UnsafeOnCompleted(Action continuation)
-            {
-                (task ?? Task.CompletedTask).GetAwaiter().UnsafeOnCompleted(continuation);
-            }
+        // Completes in the first frame at which the engine's virtual clock has moved on by the delay.
+        public static UniTask Delay(TimeSpan delayTimeSpan, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update,
+            CancellationToken cancellationToken = default)
+        {
+            var due = Time.time + (float)delayTimeSpan.TotalSeconds;
+            return new UniTask(PlayerLoopPromise.Run(() => Time.time >= due, cancellationToken));
         }
     }
 
-    /// <summary>
-    /// A UniTask with a result, over a Task&lt;T&gt;. The default value is completed with default(T).
-    /// </summary>
+    // The default value is completed with default(T).
     [AsyncMethodBuilder(typeof(AsyncUniTaskMethodBuilder<>))]
     public readonly struct UniTask<T>
     {
@@ -99,28 +75,14 @@ namespace Cysharp.Threading.Tasks
             this.task = task;
         }
 
-        internal Task<T> AsTask()
-        {
-            return task ?? Task.FromResult(default(T));
-        }
+        internal Task<T> AsTask() => task ?? Task.FromResult(default(T));
 
-        public Awaiter GetAwaiter()
-        {
-            return new Awaiter(task);
-        }
+        public TaskAwaiter<T> GetAwaiter() => AsTask().GetAwaiter();
 
-        /// <summary>
-        /// Completes with (true, default) when the task was cancelled and with (false, result)
-        /// otherwise; any other failure is still thrown.
-        /// </summary>
+        // (true, default) when cancelled, (false, result) otherwise; other failures are still thrown.
         public UniTask<(bool IsCanceled, T Result)> SuppressCancellationThrow()
         {
-            if (task == null)
-            {
-                return UniTask.FromResult((false, default(T)));
-            }
-
-            return new UniTask<(bool IsCanceled, T Result)>(Suppress(task));
+            return new UniTask<(bool IsCanceled, T Result)>(Suppress(AsTask()));
         }
 
         private static async Task<(bool IsCanceled, T Result)> Suppress(Task<T> task)
@@ -134,44 +96,59 @@ namespace Cysharp.Threading.Tasks
                 return (true, default(T));
             }
         }
-
-        public readonly struct Awaiter : ICriticalNotifyCompletion
-        {
-            private readonly Task<T> task;
-
-            internal Awaiter(Task<T> task)
-            {
-                this.task = task;
-            }
-
-            public bool IsCompleted => task == null || task.IsCompleted;
-
-            public T GetResult()
-            {
-                return task == null ? default(T) : task.GetAwaiter().GetResult();
-            }
-
-            public void OnCompleted(Action continuation)
-            {
-                (task ?? Task.FromResult(default(T))).GetAwaiter().OnCompleted(continuation);
-            }
-
-            public void UnsafeOnCompleted(Action continuation)
-            {
-                (task ?? Task.FromResult(default(T))).GetAwaiter().UnsafeOnCompleted(continuation);
-            }
-        }
     }
 
-    /// <summary>
-    /// The return type of fire-and-forget async methods. A fault is logged when it happens (as
-    /// UniTask reports it as unobserved), so Forget has nothing left to do.
-    /// </summary>
+    // The return type of fire-and-forget async methods; its builder logs a fault, so Forget has nothing to do.
     [AsyncMethodBuilder(typeof(AsyncUniTaskVoidMethodBuilder))]
     public readonly struct UniTaskVoid
     {
         public void Forget()
         {
+        }
+    }
+
+    public class UniTaskCompletionSource
+    {
+        private readonly TaskCompletionSource completion = new TaskCompletionSource();
+
+        public UniTask Task => new UniTask(completion.Task);
+
+        public bool TrySetResult() => completion.TrySetResult();
+    }
+
+    // The stand-in's player loop has a single update step.
+    public enum PlayerLoopTiming
+    {
+        Update = 8
+    }
+
+    // Completes in the first frame where the condition holds. Continuations are posted, so user code
+    // does not run while the engine raises its Frame event.
+    internal static class PlayerLoopPromise
+    {
+        internal static Task Run(Func<bool> isDone, CancellationToken cancellationToken)
+        {
+            var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            var registration = default(CancellationTokenRegistration);
+            Action onFrame = null;
+            onFrame = () =>
+            {
+                if (isDone())
+                {
+                    EngineHost.Frame -= onFrame;
+                    registration.Dispose();
+                    completion.TrySetResult();
+                }
+            };
+
+            EngineHost.Frame += onFrame;
+            // A token cancelled already runs this at once.
+            registration = cancellationToken.Register(() =>
+            {
+                EngineHost.Frame -= onFrame;
+                completion.TrySetCanceled(cancellationToken);
+            });
+            return completion.Task;
         }
     }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UniTask's UniTaskExtensions.Forget (the package can't be had here): logs a fault, not a cancellation.
+// Stand-in for UniTask's Forget and IObservable<T>.ToUniTask (the package can't be had here): over Task and System.Reactive.
 using System;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 
@@ -7,31 +10,19 @@ namespace Cysharp.Threading.Tasks
 {
     public static class UniTaskExtensions
     {
-        public static void Forget(this UniTask task)
-        {
-            LogFaultWhenDone(task.AsTask());
-        }
+        public static void Forget(this UniTask task) => LogFaultWhenDone(task.AsTask());
 
-        public static void Forget<T>(this UniTask<T> task)
-        {
-            LogFaultWhenDone(task.AsTask());
-        }
+        public static void Forget<T>(this UniTask<T> task) => LogFaultWhenDone(task.AsTask());
 
-        // The report runs on the caller's SynchronizationContext, the main thread in the engine.
+        // Logs a fault, not a cancellation; a pending task on the caller's SynchronizationContext.
         private static void LogFaultWhenDone(Task task)
         {
-            if (task.IsCompleted)
+            if (!task.IsCompleted)
             {
-                LogFault(task);
+                task.GetAwaiter().OnCompleted(() => LogFaultWhenDone(task));
                 return;
             }
 
-            var awaiter = task.GetAwaiter();
-            awaiter.OnCompleted(() => LogFault(task));
-        }
-
-        private static void LogFault(Task task)
-        {
             if (!task.IsFaulted)
             {
                 return;
@@ -44,6 +35,18 @@ namespace Cysharp.Threading.Tasks
                     Debug.LogException(exception);
                 }
             }
+        }
+    }
+
+    public static class UniTaskObservableExtensions
+    {
+        // The first value, or the last one at completion; none fails with InvalidOperationException.
+        // Cancelling the token ends the subscription and cancels the task.
+        public static UniTask<T> ToUniTask<T>(this IObservable<T> source, bool useFirstValue = false,
+            CancellationToken cancellationToken = default)
+        {
+            var value = useFirstValue ? source.FirstAsync() : source.LastAsync();
+            return new UniTask<T>(value.ToTask(cancellationToken));
         }
     }
 }

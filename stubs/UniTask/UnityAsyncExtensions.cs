@@ -1,4 +1,7 @@
-// Stand-in for UniTask's UnityAsyncExtensions (the package can't be had here): awaiting the engine's AsyncOperation and UnityWebRequest.
+// Stand-in for UniTask's Unity extensions (the package can't be had here): awaiting the engine's operations, a token cancelled on destroy.
+using System;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -7,6 +10,7 @@ namespace Cysharp.Threading.Tasks
 {
     public static class UnityAsyncExtensions
     {
+        // Continuations are posted, so awaiting code does not run while the engine raises completed.
         public static UniTask ToUniTask(this AsyncOperation asyncOperation)
         {
             if (asyncOperation.isDone)
@@ -14,45 +18,29 @@ namespace Cysharp.Threading.Tasks
                 return UniTask.CompletedTask;
             }
 
-            // Posted continuations: the awaiting code does not run inside the engine's raising of
-            // completed.
             var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             asyncOperation.completed += _ => completion.TrySetResult();
             return new UniTask(completion.Task);
         }
 
-        public static UniTask.Awaiter GetAwaiter(this AsyncOperation asyncOperation)
-        {
-            return asyncOperation.ToUniTask().GetAwaiter();
-        }
-
-        /// <summary>
-        /// Gives the request when it succeeded and throws UnityWebRequestException otherwise.
-        /// </summary>
-        public static UniTask<UnityWebRequest> ToUniTask(this UnityWebRequestAsyncOperation asyncOperation)
+        // Gives the request when it succeeded and throws UnityWebRequestException otherwise.
+        public static TaskAwaiter<UnityWebRequest> GetAwaiter(this UnityWebRequestAsyncOperation asyncOperation)
         {
             var completion = new TaskCompletionSource<UnityWebRequest>(TaskCreationOptions.RunContinuationsAsynchronously);
             if (asyncOperation.isDone)
             {
-                Complete(asyncOperation, completion);
+                Complete(asyncOperation.webRequest, completion);
             }
             else
             {
-                asyncOperation.completed += _ => Complete(asyncOperation, completion);
+                asyncOperation.completed += _ => Complete(asyncOperation.webRequest, completion);
             }
 
-            return new UniTask<UnityWebRequest>(completion.Task);
+            return completion.Task.GetAwaiter();
         }
 
-        public static UniTask<UnityWebRequest>.Awaiter GetAwaiter(this UnityWebRequestAsyncOperation asyncOperation)
+        private static void Complete(UnityWebRequest request, TaskCompletionSource<UnityWebRequest> completion)
         {
-            return asyncOperation.ToUniTask().GetAwaiter();
-        }
-
-        private static void Complete(UnityWebRequestAsyncOperation asyncOperation,
-            TaskCompletionSource<UnityWebRequest> completion)
-        {
-            var request = asyncOperation.webRequest;
             if (request.result == UnityWebRequest.Result.Success)
             {
                 completion.TrySetResult(request);
@@ -61,6 +49,45 @@ namespace Cysharp.Threading.Tasks
             {
                 completion.TrySetException(new UnityWebRequestException(request));
             }
+        }
+    }
+
+    // A failed request, read when it failed.
+    public class UnityWebRequestException : Exception
+    {
+        public UnityWebRequestException(UnityWebRequest unityWebRequest)
+        {
+            Result = unityWebRequest.result;
+            Error = unityWebRequest.error;
+            Text = unityWebRequest.downloadHandler?.text;
+        }
+
+        public UnityWebRequest.Result Result { get; }
+        public string Error { get; }
+        public string Text { get; }
+
+        public override string Message => string.IsNullOrWhiteSpace(Text) ? Error : Error + Environment.NewLine + Text;
+    }
+
+    public static class UniTaskCancellationExtensions
+    {
+        private static readonly ConditionalWeakTable<GameObject, CancellationTokenSource> sources =
+            new ConditionalWeakTable<GameObject, CancellationTokenSource>();
+
+        // One token per GameObject; already cancelled for a destroyed component.
+        public static CancellationToken GetCancellationTokenOnDestroy(this Component component)
+        {
+            if (component == null)
+            {
+                return new CancellationToken(true);
+            }
+
+            return sources.GetValue(component.gameObject, gameObject =>
+            {
+                var source = new CancellationTokenSource();
+                gameObject.Destroyed += source.Cancel;
+                return source;
+            }).Token;
         }
     }
 }

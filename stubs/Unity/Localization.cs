@@ -9,42 +9,16 @@ using UnityEngine.Localization.Tables;
 
 namespace UnityEngine.Localization
 {
-    public struct LocaleIdentifier : IEquatable<LocaleIdentifier>
+    public struct LocaleIdentifier(string code)
     {
-        private static readonly Dictionary<SystemLanguage, string> languageCodes = new Dictionary<SystemLanguage, string>
+        private static readonly Dictionary<SystemLanguage, string> languageCodes = new()
         {
-            { SystemLanguage.Afrikaans, "af" }, { SystemLanguage.Arabic, "ar" }, { SystemLanguage.Basque, "eu" },
-            { SystemLanguage.Belarusian, "be" }, { SystemLanguage.Bulgarian, "bg" }, { SystemLanguage.Catalan, "ca" },
-            { SystemLanguage.Chinese, "zh-CN" }, { SystemLanguage.Czech, "cs" }, { SystemLanguage.Danish, "da" },
-            { SystemLanguage.Dutch, "nl" }, { SystemLanguage.English, "en" }, { SystemLanguage.Estonian, "et" },
-            { SystemLanguage.Faroese, "fo" }, { SystemLanguage.Finnish, "fi" }, { SystemLanguage.French, "fr" },
-            { SystemLanguage.German, "de" }, { SystemLanguage.Greek, "el" }, { SystemLanguage.Hebrew, "he" },
-            { SystemLanguage.Hungarian, "hu" }, { SystemLanguage.Icelandic, "is" }, { SystemLanguage.Indonesian, "id" },
-            { SystemLanguage.Italian, "it" }, { SystemLanguage.Japanese, "ja" }, { SystemLanguage.Korean, "ko" },
-            { SystemLanguage.Latvian, "lv" }, { SystemLanguage.Lithuanian, "lt" }, { SystemLanguage.Norwegian, "no" },
-            { SystemLanguage.Polish, "pl" }, { SystemLanguage.Portuguese, "pt" }, { SystemLanguage.Romanian, "ro" },
-            { SystemLanguage.Russian, "ru" }, { SystemLanguage.SerboCroatian, "hr" }, { SystemLanguage.Slovak, "sk" },
-            { SystemLanguage.Slovenian, "sl" }, { SystemLanguage.Spanish, "es" }, { SystemLanguage.Swedish, "sv" },
-            { SystemLanguage.Thai, "th" }, { SystemLanguage.Turkish, "tr" }, { SystemLanguage.Ukrainian, "uk" },
-            { SystemLanguage.Vietnamese, "vi" }, { SystemLanguage.ChineseSimplified, "zh-Hans" },
-            { SystemLanguage.ChineseTraditional, "zh-Hant" }, { SystemLanguage.Hindi, "hi" }, { SystemLanguage.Unknown, "" },
+            { SystemLanguage.Dutch, "nl" }, { SystemLanguage.English, "en" }, { SystemLanguage.French, "fr" },
+            { SystemLanguage.German, "de" }, { SystemLanguage.Italian, "it" }, { SystemLanguage.Japanese, "ja" },
+            { SystemLanguage.Norwegian, "no" }, { SystemLanguage.Polish, "pl" }, { SystemLanguage.Portuguese, "pt" },
+            { SystemLanguage.Spanish, "es" }, { SystemLanguage.Swedish, "sv" }, { SystemLanguage.Turkish, "tr" },
+            { SystemLanguage.Ukrainian, "uk" },
         };
-
-        private readonly string code;
-
-        public LocaleIdentifier(string code)
-        {
-            this.code = code ?? "";
-        }
-
-        public LocaleIdentifier(CultureInfo culture) : this(culture?.Name)
-        {
-        }
-
-        public LocaleIdentifier(SystemLanguage systemLanguage)
-            : this(languageCodes.TryGetValue(systemLanguage, out var code) ? code : "")
-        {
-        }
 
         public string Code => code ?? "";
 
@@ -54,7 +28,7 @@ namespace UnityEngine.Localization
             {
                 try
                 {
-                    return string.IsNullOrEmpty(Code) ? null : CultureInfo.GetCultureInfo(Code);
+                    return Code == "" ? null : CultureInfo.GetCultureInfo(Code);
                 }
                 catch (CultureNotFoundException)
                 {
@@ -63,122 +37,37 @@ namespace UnityEngine.Localization
             }
         }
 
-        public static implicit operator LocaleIdentifier(string code) => new LocaleIdentifier(code);
+        public static implicit operator LocaleIdentifier(string code) => new(code);
 
-        public static implicit operator LocaleIdentifier(CultureInfo culture) => new LocaleIdentifier(culture);
-
-        public static implicit operator LocaleIdentifier(SystemLanguage systemLanguage) => new LocaleIdentifier(systemLanguage);
-
-        public bool Equals(LocaleIdentifier other)
-        {
-            return string.Equals(Code, other.Code, StringComparison.OrdinalIgnoreCase);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is LocaleIdentifier other && Equals(other);
-        }
-
-        public override int GetHashCode()
-        {
-            return StringComparer.OrdinalIgnoreCase.GetHashCode(Code);
-        }
-
-        public static bool operator ==(LocaleIdentifier lhs, LocaleIdentifier rhs) => lhs.Equals(rhs);
-
-        public static bool operator !=(LocaleIdentifier lhs, LocaleIdentifier rhs) => !lhs.Equals(rhs);
-
-        public override string ToString()
-        {
-            var culture = CultureInfo;
-            return culture != null ? culture.EnglishName + "(" + Code + ")" : Code;
-        }
+        public static implicit operator LocaleIdentifier(SystemLanguage systemLanguage) => new(languageCodes.GetValueOrDefault(systemLanguage));
     }
 
     public class Locale : ScriptableObject
     {
         public LocaleIdentifier Identifier { get; set; }
 
-        public string LocaleName
-        {
-            get => name;
-            set => name = value;
-        }
-
         public static Locale CreateLocale(LocaleIdentifier identifier)
         {
             var locale = CreateInstance<Locale>();
             locale.Identifier = identifier;
-            locale.LocaleName = identifier.ToString();
             return locale;
         }
 
-        public static Locale CreateLocale(string code)
-        {
-            return CreateLocale(new LocaleIdentifier(code));
-        }
-
-        public override string ToString()
-        {
-            return LocaleName;
-        }
+        public static Locale CreateLocale(string code) => CreateLocale(new LocaleIdentifier(code));
     }
 }
 
 namespace UnityEngine.Localization.Tables
 {
-    public class StringTableEntry
+    public class StringTableEntry(string value, CultureInfo culture)
     {
-        internal StringTableEntry(StringTable table, string key, string value)
-        {
-            Table = table;
-            Key = key;
-            Value = value;
-        }
-
-        public StringTable Table { get; }
-
-        public string Key { get; }
-
-        public string Value { get; set; }
-
-        public string GetLocalizedString()
-        {
-            return Value;
-        }
-
-        public string GetLocalizedString(params object[] args)
-        {
-            if (args == null || args.Length == 0)
-            {
-                return Value;
-            }
-            return string.Format(Table.LocaleIdentifier.CultureInfo ?? CultureInfo.InvariantCulture, Value, args);
-        }
+        public string GetLocalizedString(params object[] args) =>
+            args == null || args.Length == 0 ? value : string.Format(culture ?? CultureInfo.InvariantCulture, value, args);
     }
 
-    public class StringTable
+    public class StringTable(Dictionary<string, StringTableEntry> entries)
     {
-        private readonly Dictionary<string, StringTableEntry> entries = new Dictionary<string, StringTableEntry>();
-
-        internal StringTable(string collectionName, LocaleIdentifier locale, IEnumerable<KeyValuePair<string, string>> values)
-        {
-            TableCollectionName = collectionName;
-            LocaleIdentifier = locale;
-            foreach (var pair in values)
-            {
-                entries[pair.Key] = new StringTableEntry(this, pair.Key, pair.Value);
-            }
-        }
-
-        public string TableCollectionName { get; }
-
-        public LocaleIdentifier LocaleIdentifier { get; }
-
-        public StringTableEntry GetEntry(string key)
-        {
-            return key != null && entries.TryGetValue(key, out var entry) ? entry : null;
-        }
+        public StringTableEntry GetEntry(string key) => key != null && entries.TryGetValue(key, out var entry) ? entry : null;
     }
 }
 
@@ -203,10 +92,8 @@ namespace UnityEngine.Localization.Settings
 
         public List<Locale> Locales => locales ??= Scan();
 
-        public Locale GetLocale(LocaleIdentifier id)
-        {
-            return Locales.FirstOrDefault(l => l.Identifier == id);
-        }
+        public Locale GetLocale(LocaleIdentifier id) =>
+            Locales.FirstOrDefault(l => string.Equals(l.Identifier.Code, id.Code, StringComparison.OrdinalIgnoreCase));
 
         private static List<Locale> Scan()
         {
@@ -228,12 +115,13 @@ namespace UnityEngine.Localization.Settings
 
     public class LocalizedStringDatabase
     {
-        private readonly Dictionary<(string, string), StringTable> tables = new Dictionary<(string, string), StringTable>();
+        private readonly Dictionary<(string, string), StringTable> tables = new();
 
-        public StringTable GetTable(string tableReference, Locale locale = null)
+        /// <summary>The selected locale's table, read once from its file.</summary>
+        public StringTable GetTable(string tableReference)
         {
-            locale ??= LocalizationSettings.SelectedLocale;
-            if (locale == null || string.IsNullOrEmpty(tableReference))
+            var locale = LocalizationSettings.SelectedLocale;
+            if (locale == null)
             {
                 return null;
             }
@@ -247,9 +135,10 @@ namespace UnityEngine.Localization.Settings
             {
                 return null;
             }
-            var json = JObject.Parse(File.ReadAllText(file));
-            var table = new StringTable(tableReference, locale.Identifier,
-                json.Properties().Select(p => new KeyValuePair<string, string>(p.Name, p.Value.Type == JTokenType.String ? (string)p.Value : p.Value.ToString())));
+            var culture = locale.Identifier.CultureInfo;
+            var table = new StringTable(JObject.Parse(File.ReadAllText(file)).Properties().ToDictionary(
+                p => p.Name,
+                p => new StringTableEntry(p.Value.Type == JTokenType.String ? (string)p.Value : p.Value.ToString(), culture)));
             tables[(tableReference, code)] = table;
             return table;
         }
@@ -267,46 +156,26 @@ namespace UnityEngine.Localization.Settings
 
     public static class LocalizationSettings
     {
-        private static LocalesProvider availableLocales = new LocalesProvider();
-        private static LocalizedStringDatabase stringDatabase = new LocalizedStringDatabase();
         private static Locale selectedLocale;
 
-        public static ILocalesProvider AvailableLocales => availableLocales;
+        public static ILocalesProvider AvailableLocales { get; private set; } = new LocalesProvider();
 
-        public static LocalizedStringDatabase StringDatabase => stringDatabase;
-
-        public static event Action<Locale> SelectedLocaleChanged;
+        public static LocalizedStringDatabase StringDatabase { get; private set; } = new();
 
         /// <summary>Until one is set, the system language's locale, else English, else the first available.</summary>
         public static Locale SelectedLocale
         {
-            get
-            {
-                if (selectedLocale == null)
-                {
-                    selectedLocale = availableLocales.GetLocale(Application.systemLanguage)
-                        ?? availableLocales.GetLocale("en")
-                        ?? availableLocales.Locales.FirstOrDefault();
-                }
-                return selectedLocale;
-            }
-            set
-            {
-                if (selectedLocale == value)
-                {
-                    return;
-                }
-                selectedLocale = value;
-                SelectedLocaleChanged?.Invoke(value);
-            }
+            get => selectedLocale ??= AvailableLocales.GetLocale(Application.systemLanguage)
+                ?? AvailableLocales.GetLocale("en")
+                ?? AvailableLocales.Locales.FirstOrDefault();
+            set => selectedLocale = value;
         }
 
         internal static void ResetState()
         {
-            availableLocales = new LocalesProvider();
-            stringDatabase = new LocalizedStringDatabase();
+            AvailableLocales = new LocalesProvider();
+            StringDatabase = new LocalizedStringDatabase();
             selectedLocale = null;
-            SelectedLocaleChanged = null;
         }
     }
 }

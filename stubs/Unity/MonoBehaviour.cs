@@ -1,240 +1,180 @@
-// Stand-in for Unity's UnityEngine.MonoBehaviour (the engine can't be had here): magic methods found by name, coroutines and Invoke on the player loop's virtual clock.
+// Stand-in for Unity's UnityEngine.MonoBehaviour, its yield instructions and AsyncOperation (the engine can't be had here): magic methods found by name, coroutines and Invoke on the player loop's virtual clock.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 
-namespace UnityEngine
+namespace UnityEngine;
+
+public class MonoBehaviour : Component
 {
-    public class MonoBehaviour : Component
+    private static readonly ConcurrentDictionary<(Type, string, string), MethodInfo> methodCache = new();
+
+    internal bool awakeCalled;
+    internal bool startCalled;
+    internal bool pendingInScope;
+
+    public Coroutine StartCoroutine(IEnumerator routine)
     {
-        private static readonly ConcurrentDictionary<(Type, string, string), MethodInfo> methodCache =
-            new ConcurrentDictionary<(Type, string, string), MethodInfo>();
-
-        internal bool awakeCalled;
-        internal bool startCalled;
-        internal bool pendingInScope;
-
-        public Coroutine StartCoroutine(IEnumerator routine)
+        if (isDestroyed || !gameObject.activeInHierarchy)
         {
-            if (routine == null)
+            Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+            return null;
+        }
+        return EngineHost.StartCoroutine(this, routine);
+    }
+
+    public void Invoke(string methodName, float time) => EngineHost.AddInvoke(this, methodName, time);
+
+    public void CancelInvoke(string methodName) => EngineHost.CancelInvokes(this, methodName);
+
+    /// <summary>The most-derived declaration of a method, any visibility, as Unity finds its messages.</summary>
+    internal static MethodInfo FindMethod(Type type, string methodName, Type[] parameterTypes) =>
+        methodCache.GetOrAdd((type, methodName, string.Join(",", (object[])parameterTypes)), _ =>
+        {
+            for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
-                throw new NullReferenceException("routine is null");
-            }
-            if (gameObject == null || !gameObject.activeInHierarchy || isDestroyed)
-            {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
-                return null;
-            }
-            return EngineHost.StartCoroutine(this, routine);
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            routine?.runner?.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            EngineHost.StopCoroutines(this, routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            EngineHost.StopCoroutines(this, null);
-        }
-
-        public void Invoke(string methodName, float time)
-        {
-            EngineHost.AddInvoke(this, methodName, time);
-        }
-
-        public void CancelInvoke()
-        {
-            EngineHost.CancelInvokes(this, null);
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            EngineHost.CancelInvokes(this, methodName);
-        }
-
-        public bool IsInvoking()
-        {
-            return EngineHost.IsInvoking(this, null);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return EngineHost.IsInvoking(this, methodName);
-        }
-
-        /// <summary>
-        /// The most-derived declaration of a method by name and parameter types, any visibility, as Unity finds
-        /// its messages.
-        /// </summary>
-        internal static MethodInfo FindMethod(Type type, string methodName, Type[] parameterTypes)
-        {
-            return methodCache.GetOrAdd((type, methodName, string.Join(",", (object[])parameterTypes)), _ =>
-            {
-                for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                var method = t.GetMethod(methodName,
+                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                    null, parameterTypes, null);
+                if (method != null)
                 {
-                    var method = t.GetMethod(methodName,
-                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                        null, parameterTypes, null);
-                    if (method != null)
-                    {
-                        return method;
-                    }
+                    return method;
                 }
-                return null;
-            });
-        }
+            }
+            return null;
+        });
 
-        /// <summary>Calls a message if the script declares it; exceptions are logged as Unity does.</summary>
-        internal bool SendMessageIfDeclared(string methodName, params object[] args)
+    /// <summary>Calls a message if the script declares it (false if not); exceptions are logged as Unity does.</summary>
+    internal bool SendMessageIfDeclared(string methodName, params object[] args)
+    {
+        var method = FindMethod(GetType(), methodName, Array.ConvertAll(args, arg => arg.GetType()));
+        try
         {
-            var types = new Type[args.Length];
-            for (int i = 0; i < args.Length; i++)
+            var result = method?.Invoke(this, args);
+            if (result is IEnumerator routine && methodName == "Start" && !isDestroyed && gameObject.activeInHierarchy)
             {
-                types[i] = args[i].GetType();
+                StartCoroutine(routine);
             }
-            var method = FindMethod(GetType(), methodName, types);
-            if (method == null)
+        }
+        catch (TargetInvocationException e)
+        {
+            Debug.LogException(e.InnerException ?? e);
+        }
+        return method != null;
+    }
+}
+
+public class YieldInstruction
+{
+}
+
+public sealed class WaitForSeconds(float seconds) : YieldInstruction
+{
+    internal readonly float Seconds = seconds;
+}
+
+public sealed class Coroutine : YieldInstruction
+{
+    internal Coroutine()
+    {
+    }
+}
+
+public class AsyncOperation : YieldInstruction
+{
+    private Action<AsyncOperation> completedCallback;
+
+    public bool isDone { get; private set; }
+
+    /// <summary>A handler added when already done is called at once, as in Unity.</summary>
+    public event Action<AsyncOperation> completed
+    {
+        add
+        {
+            if (isDone)
             {
-                return false;
+                value(this);
             }
+            else
+            {
+                completedCallback += value;
+            }
+        }
+        remove => completedCallback -= value;
+    }
+
+    internal void Complete()
+    {
+        if (!isDone)
+        {
+            isDone = true;
+            var handlers = completedCallback;
+            completedCallback = null;
+            EngineHost.RaiseEach(handlers, handler => handler(this));
+        }
+    }
+}
+
+/// <summary>One coroutine: a stack of nested enumerators and what it waits for.</summary>
+internal sealed class CoroutineRunner(MonoBehaviour owner, IEnumerator routine)
+{
+    private readonly Stack<IEnumerator> stack = new(new[] { routine });
+    private Func<bool> waitCondition;
+
+    internal readonly MonoBehaviour Owner = owner;
+
+    internal bool Finished { get; private set; }
+
+    internal void Stop()
+    {
+        Finished = true;
+        stack.Clear();
+    }
+
+    internal void Step()
+    {
+        if (Finished || (waitCondition != null && !waitCondition()))
+        {
+            return;
+        }
+        while (stack.Count > 0)
+        {
+            var top = stack.Peek();
+            bool moved;
             try
             {
-                var result = method.Invoke(this, args);
-                if (result is IEnumerator routine && methodName == "Start" && !isDestroyed && gameObject.activeInHierarchy)
-                {
-                    StartCoroutine(routine);
-                }
+                moved = top.MoveNext();
             }
-            catch (TargetInvocationException e)
+            catch (Exception e)
             {
-                Debug.LogException(e.InnerException ?? e, this);
+                Debug.LogException(e);
+                Stop();
+                return;
             }
-            return true;
-        }
-    }
-
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            Seconds = seconds;
-        }
-    }
-
-    public sealed class Coroutine : YieldInstruction
-    {
-        internal CoroutineRunner runner;
-
-        internal Coroutine()
-        {
-        }
-    }
-
-    /// <summary>Runs one coroutine: a stack of nested enumerators and the condition it waits for.</summary>
-    internal sealed class CoroutineRunner
-    {
-        private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        private Func<bool> waitCondition;
-
-        internal readonly MonoBehaviour Owner;
-        internal readonly IEnumerator Root;
-        internal readonly Coroutine Handle;
-        internal bool Finished { get; private set; }
-
-        internal CoroutineRunner(MonoBehaviour owner, IEnumerator routine)
-        {
-            Owner = owner;
-            Root = routine;
-            stack.Push(routine);
-            Handle = new Coroutine { runner = this };
-        }
-
-        internal void Stop()
-        {
-            Finished = true;
-            stack.Clear();
-            waitCondition = null;
-        }
-
-        internal void Step()
-        {
             if (Finished)
             {
                 return;
             }
-            if (Owner.isDestroyed)
+            if (!moved)
             {
-                Stop();
-                return;
+                stack.Pop();
+                continue;
             }
-            if (waitCondition != null && !waitCondition())
+            if (top.Current is IEnumerator nested)
             {
-                return;
+                stack.Push(nested);
+                continue;
             }
-            waitCondition = null;
-            while (!Finished)
-            {
-                if (stack.Count == 0)
-                {
-                    Stop();
-                    return;
-                }
-                var top = stack.Peek();
-                bool moved;
-                try
-                {
-                    moved = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, Owner);
-                    Stop();
-                    return;
-                }
-                if (Finished)
-                {
-                    return;
-                }
-                if (!moved)
-                {
-                    stack.Pop();
-                    continue;
-                }
-                long frame = Time.frameCount;
-                switch (top.Current)
-                {
-                    case IEnumerator nested:
-                        stack.Push(nested);
-                        continue;
-                    case WaitForSeconds wait:
-                        double due = EngineHost.Clock + wait.Seconds;
-                        waitCondition = () => Time.frameCount > frame && EngineHost.Clock >= due - 1e-6;
-                        return;
-                    case Coroutine other:
-                        waitCondition = () => other.runner == null || other.runner.Finished;
-                        return;
-                    case AsyncOperation operation:
-                        waitCondition = () => operation.isDone;
-                        return;
-                    default:
-                        waitCondition = () => Time.frameCount > frame;
-                        return;
-                }
-            }
+            // null and anything else wait a frame; WaitForSeconds also waits for the virtual clock.
+            int frame = Time.frameCount;
+            double due = top.Current is WaitForSeconds wait ? EngineHost.Clock + wait.Seconds - 1e-6 : 0;
+            waitCondition = top.Current is AsyncOperation operation
+                ? () => operation.isDone
+                : () => Time.frameCount > frame && EngineHost.Clock >= due;
+            return;
         }
+        Stop();
     }
 }

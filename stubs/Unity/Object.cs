@@ -1,188 +1,129 @@
-// Stand-in for Unity's UnityEngine.Object and ScriptableObject (the engine can't be had here): Unity's "destroyed or null" equality, Instantiate of registered prefabs, deferred Destroy.
+// Stand-in for Unity's UnityEngine.Object, ScriptableObject and Resources (the engine can't be had here): Unity's "destroyed or null" equality, Instantiate of registered prefabs, deferred Destroy, assets from Resources/<path>.json.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
-using System.Threading;
+using UnityEngine.SceneManagement;
 
-namespace UnityEngine
+namespace UnityEngine;
+
+public class Object
 {
-    public class Object
+    private string objectName;
+
+    internal bool isDestroyed;
+    internal bool destroyQueued;
+
+    /// <summary>Raised once when the object is destroyed.</summary>
+    internal event Action Destroyed;
+
+    public virtual string name
     {
-        private static int nextInstanceId;
+        get => objectName ?? "";
+        set => objectName = value;
+    }
 
-        private readonly int instanceId = Interlocked.Increment(ref nextInstanceId);
-        private string objectName;
+    internal void RaiseDestroyed()
+    {
+        var handlers = Destroyed;
+        Destroyed = null;
+        EngineHost.RaiseEach(handlers, handler => handler());
+    }
 
-        internal bool isDestroyed;
-        internal bool destroyQueued;
+    private static bool IsNull(Object o) => o is null || o.isDestroyed;
 
-        /// <summary>Raised once when the object is destroyed (a GameObject's destruction destroys its components).</summary>
-        internal event Action Destroyed;
+    public static implicit operator bool(Object exists) => !IsNull(exists);
 
-        public virtual string name
+    public static bool operator ==(Object x, Object y) => IsNull(x) || IsNull(y) ? IsNull(x) && IsNull(y) : ReferenceEquals(x, y);
+
+    public static bool operator !=(Object x, Object y) => !(x == y);
+
+    public override bool Equals(object other) => other is Object o ? this == o : other == null && isDestroyed;
+
+    public override int GetHashCode() => base.GetHashCode();
+
+    public override string ToString() => name + " (" + GetType().FullName + ")";
+
+    public static T Instantiate<T>(T original) where T : Object
+    {
+        if (IsNull(original))
         {
-            get => objectName ?? "";
-            set => objectName = value;
+            throw new ArgumentException("The Object you want to instantiate is null.");
         }
+        return (T)EngineHost.InstantiatePrefabCopy(original);
+    }
 
-        public int GetInstanceID()
+    public static void Destroy(Object obj)
+    {
+        if (obj is null || obj.isDestroyed || obj.destroyQueued)
         {
-            return instanceId;
+            return;
         }
+        obj.destroyQueued = true;
+        EngineHost.QueueDestroy(obj);
+    }
 
-        internal void RaiseDestroyed()
+    public static void DontDestroyOnLoad(Object target)
+    {
+        var go = target as GameObject ?? (target as Component)?.gameObject;
+        if (!IsNull(go) && go.isLive)
         {
-            var handlers = Destroyed;
-            Destroyed = null;
-            if (handlers == null)
-            {
-                return;
-            }
-            foreach (Action handler in handlers.GetInvocationList())
-            {
-                try
-                {
-                    handler();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
-        }
-
-        private static bool IsNull(Object o)
-        {
-            return o is null || o.isDestroyed;
-        }
-
-        public static implicit operator bool(Object exists)
-        {
-            return !IsNull(exists);
-        }
-
-        public static bool operator ==(Object x, Object y)
-        {
-            bool xNull = IsNull(x);
-            bool yNull = IsNull(y);
-            if (xNull || yNull)
-            {
-                return xNull && yNull;
-            }
-            return ReferenceEquals(x, y);
-        }
-
-        public static bool operator !=(Object x, Object y)
-        {
-            return !(x == y);
-        }
-
-        public override bool Equals(object other)
-        {
-            if (other is Object o)
-            {
-                return this == o;
-            }
-            return other == null && isDestroyed;
-        }
-
-        public override int GetHashCode()
-        {
-            return instanceId;
-        }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().FullName + ")";
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)Instantiate((Object)original);
-        }
-
-        public static Object Instantiate(Object original)
-        {
-            if (IsNull(original))
-            {
-                throw new ArgumentException("The Object you want to instantiate is null.");
-            }
-            switch (original)
-            {
-                case GameObject go:
-                    return EngineHost.InstantiatePrefabCopy(go, null);
-                case Component component:
-                    return EngineHost.InstantiatePrefabCopy(component.gameObject, component);
-                case ScriptableObject asset:
-                    var copy = (ScriptableObject)asset.MemberwiseClone();
-                    copy.ResetCloneState();
-                    copy.name = asset.name + "(Clone)";
-                    return copy;
-                default:
-                    throw new NotSupportedException("The stand-in cannot clone " + original.GetType().Name);
-            }
-        }
-
-        private void ResetCloneState()
-        {
-            isDestroyed = false;
-            destroyQueued = false;
-            Destroyed = null;
-        }
-
-        public static void Destroy(Object obj)
-        {
-            if (obj is null || obj.isDestroyed || obj.destroyQueued)
-            {
-                return;
-            }
-            if (obj is Transform)
-            {
-                Debug.LogError("Destroying the transform component is not allowed.");
-                return;
-            }
-            obj.destroyQueued = true;
-            EngineHost.QueueDestroy(obj);
-        }
-
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (IsNull(go) || !go.isLive)
-            {
-                return;
-            }
-            EngineHost.MoveToDontDestroyOnLoad(go.transform.root.gameObject);
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return EngineHost.FindLiveObjects<T>().FirstOrDefault();
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            return EngineHost.FindLiveObjects<T>().ToArray();
+            EngineHost.MoveToScene(go.transform.root.gameObject, SceneManager.DontDestroyOnLoadScene);
         }
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject
-        {
-            return (T)CreateInstance(typeof(T));
-        }
+    public static T FindObjectOfType<T>() where T : Object => EngineHost.FindLiveObjects<T>().FirstOrDefault();
 
-        public static ScriptableObject CreateInstance(Type type)
+    public static T[] FindObjectsOfType<T>() where T : Object => EngineHost.FindLiveObjects<T>().ToArray();
+}
+
+public class ScriptableObject : Object
+{
+    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+
+    public static ScriptableObject CreateInstance(Type type)
+    {
+        if (type.IsAbstract)
         {
-            if (type == null || !typeof(ScriptableObject).IsAssignableFrom(type) || type.IsAbstract)
-            {
-                Debug.LogError("Instance of " + type + " couldn't be created because it is not a ScriptableObject type.");
-                return null;
-            }
-            var instance = (ScriptableObject)Activator.CreateInstance(type, nonPublic: true);
-            instance.name = "";
-            return instance;
+            Debug.LogError("Instance of " + type + " couldn't be created because it is not a ScriptableObject type.");
+            return null;
         }
+        return (ScriptableObject)Activator.CreateInstance(type, nonPublic: true);
     }
+}
+
+public static class Resources
+{
+    private static readonly Dictionary<(string, Type), Object> assets = new();
+
+    public static T Load<T>(string path) where T : Object
+    {
+        var type = typeof(T);
+        if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject))
+        {
+            var prefab = EngineHost.LoadPrefab(path);
+            return prefab == null || type == typeof(GameObject) ? prefab as T : prefab.GetComponent(type) as T;
+        }
+        if (!typeof(ScriptableObject).IsAssignableFrom(type) || type.IsAbstract)
+        {
+            return null;
+        }
+        // An asset is loaded once and shared, as Unity does.
+        if (assets.TryGetValue((path, type), out var cached) && cached)
+        {
+            return (T)cached;
+        }
+        string file = Path.Combine(EngineHost.ResourcesPath, path + ".json");
+        if (!File.Exists(file))
+        {
+            return null;
+        }
+        var asset = ScriptableObject.CreateInstance(type);
+        JsonUtility.FromJsonOverwrite(File.ReadAllText(file), asset);
+        asset.name = Path.GetFileName(path);
+        assets[(path, type)] = asset;
+        return (T)(Object)asset;
+    }
+
+    internal static void ResetCache() => assets.Clear();
 }
