@@ -52,9 +52,9 @@ namespace TellaRel
             // cancels the latest popup.
             chainRequest.Disposable =
                 OpenPopup().Subscribe((popupResult) => RetryConnecting(popupResult, onReconnected));
-            // Returns the shared container, not the single subscription; disposing it ends every
-            // later retry as well.
-            return chainRequest;
+            // The caller's handle ends the popup chain now tracked; the container stays usable
+            // for later popups.
+            return Disposable.Create(() => chainRequest.Disposable?.Dispose());
         }
 
         private void RetryConnecting(bool result, Action onReconnected)

@@ -101,6 +101,7 @@ namespace TellaRel.Backend
 		OAuthSettings.authorizationEndpoint = ConvertEndpoint(OAuthSettings.authorizationEndpoint, environment);
 		OAuthSettings.tokenEndpoint = ConvertEndpoint(OAuthSettings.tokenEndpoint, environment);
 		OAuthSettings.revokeTokenEndpoint = ConvertEndpoint(OAuthSettings.revokeTokenEndpoint, environment);
+		OAuthSettings.sessionDestructionEndpoint = ConvertEndpoint(OAuthSettings.sessionDestructionEndpoint, environment);
 	}
 
     	/// <summary>

@@ -31,6 +31,8 @@ namespace TellaRel.BrowserDialog
         {
             this.observer = observer;
             closeButton.onClick.AddListener(HandleClose);
+            // The first request comes before Start, when the dialog is just shown.
+            analytics ??= TellaRelManager.Instance?.Analytics;
             analytics?.LogEvent("Browser Dialog Shown");
             browserDialog = new IOSBrowserDialog();
             // Requires a "url" entry in the parameters; without it the lookup throws

@@ -120,7 +120,7 @@ namespace TellaRel.Login
         {
             Debug.Log($"LoginScreenController.OnFailedAuthentication: {error}");
             // The error is an exception's text, not for the user's eyes.
-            Screen.ShowError(Manager.LocalizeText("generic_error_unexpected_message"));
+            Screen.ShowError(error);
         }
 
         private void OnRetry()

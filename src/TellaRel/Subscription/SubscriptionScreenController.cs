@@ -30,8 +30,9 @@ namespace TellaRel.Subscription
             Screen.OnLoginOrSignupClick += OnLoginOrSignup;
             Screen.OnGameClick += OnGame;
             // Signed in with a real account, the user has nothing to sign up for, and
-            // TellaRelSubscriptionController would send LoginOrSignup on to the game.
-            Screen.ShowLoginOrSignupButton(!(Manager.IsUserLoggedIn && !Manager.Session.Data.IsStubUser));
+            // TellaRelSubscriptionController sends LoginOrSignup on to the game: offered only with access.
+            Screen.ShowLoginOrSignupButton(!(Manager.IsUserLoggedIn && !Manager.Session.Data.IsStubUser)
+                                           || Manager.AccessService.HasAccessToGame);
             Screen.ShowGameButton(Manager.AccessService.HasAccessToGame);
         }
 
