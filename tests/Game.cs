@@ -9,6 +9,7 @@ using TellaRel;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using VALROVIA.Backend.OAuth;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -61,6 +62,7 @@ namespace Security.Tests
         public Game Start(string url = "", Action beforeLoad = null)
         {
             EngineHost.Reset(DataPath, resources);
+            Log.Clear();
             Application.logMessageReceived += (condition, stackTrace, type) => Log.Add(condition);
             Application.absoluteURL = url;
             beforeLoad?.Invoke();
@@ -71,12 +73,17 @@ namespace Security.Tests
 
         public void Until(Func<bool> condition, string what, float seconds = 60f)
         {
-            Assert.True(EngineHost.RunUntil(condition, seconds), "timed out waiting for " + what);
+            Assert.True(EngineHost.RunUntil(condition, seconds),
+                "timed out waiting for " + what + "; last log lines:\n" + string.Join("\n", Log.TakeLast(12)));
         }
 
         public bool Logged(string text) => Log.Any(line => line.Contains(text));
 
-        public bool SceneLoaded(string name) => SceneManager.GetAllScenes().Any(scene => scene.name == name);
+        public string[] SceneNames() => SceneManager.GetAllScenes().Select(scene => scene.name).ToArray();
+
+        public bool SceneLoaded(string name) => SceneNames().Contains(name);
+
+        public bool Shown(string name) => EngineHost.LiveObjects.Any(go => go.name == name && go.activeInHierarchy);
 
         public Button Button(string name) => Object.FindObjectsOfType<Button>().FirstOrDefault(button => button.gameObject.name == name);
 
@@ -85,7 +92,39 @@ namespace Security.Tests
         public void Click(string name)
         {
             Until(() => Button(name) != null, "button " + name);
+            // A touch lands on a later frame than the one that showed the button (its Start wires it).
+            EngineHost.Tick();
             Button(name).onClick.Invoke();
+        }
+
+        public Game StartAsGuest()
+        {
+            Start();
+            Until(() => Button("LoginOrSignup") != null, "the subscription menu");
+            return this;
+        }
+
+        /// <summary>The browser sign-in of the account that the backend's sign-in page approves.</summary>
+        public AuthorizationToken SignInOnTheWeb()
+        {
+            AuthorizationToken token = null;
+            Action<AuthorizationToken> onSuccess = t => token = t;
+            Manager.LoginAccessController.OnSuccessfulAuthentication += onSuccess;
+            Manager.LoginAccessController.AttemptAuthenticate();
+            Until(() => token != null, "the browser sign-in");
+            Manager.LoginAccessController.OnSuccessfulAuthentication -= onSuccess;
+            return token;
+        }
+
+        /// <summary>Presses the parent gate's buttons in the order its instruction names.</summary>
+        public void PassParentGate()
+        {
+            Until(() => Text("Instruction") != null, "the parent gate");
+            var order = Text("Instruction").Split("press ")[1].Split(" in this order")[0].Split(", ");
+            foreach (var name in order)
+            {
+                Click(name);
+            }
         }
 
         /// <summary>Runs the loop until the task ends; returns what it threw, or null.</summary>

@@ -14,26 +14,10 @@ namespace Security.Tests
     /// <summary>Guest accounts, web sign-in, the shared-login exchange, refresh and logout against the backend stand-in.</summary>
     public class SignInTests
     {
-        private static Game StartAsGuest()
-        {
-            var game = new Game().Start();
-            game.Until(() => game.Button("LoginOrSignup") != null, "the subscription menu");
-            return game;
-        }
-
-        private static AuthorizationToken SignInOnTheWeb(Game game)
-        {
-            AuthorizationToken token = null;
-            game.Manager.LoginAccessController.OnSuccessfulAuthentication += t => token = t;
-            game.Manager.LoginAccessController.AttemptAuthenticate();
-            game.Until(() => token != null, "the browser sign-in");
-            return token;
-        }
-
         [Fact]
         public void GuestAccountTakesTheTokensUserAndJoinsTheSharedKeystore()
         {
-            using var game = StartAsGuest();
+            using var game = new Game().StartAsGuest();
             var controller = game.Manager.LoginAccessController;
 
             var guest = game.Backend.FindUserByUsername("stub_user_1");
@@ -47,7 +31,7 @@ namespace Security.Tests
         [Fact]
         public void CreatingAGuestFailsWhenSignedInOfflineOrRefused()
         {
-            using var game = StartAsGuest();
+            using var game = new Game().StartAsGuest();
             Assert.IsType<InvalidLoginOperationException>(game.Await(game.Manager.LoginService.CreateStubUser()));
             Assert.Null(game.Await(game.Manager.LoginAccessController.Logout()));
 
@@ -69,12 +53,12 @@ namespace Security.Tests
         [Fact]
         public void WebSignInRedirectsBackWithACodeThatIsExchangedForTheAccountsToken()
         {
-            using var game = StartAsGuest();
+            using var game = new Game().StartAsGuest();
             var controller = game.Manager.LoginAccessController;
             string failure = null;
             controller.OnFailedAuthentication += message => failure = message;
 
-            var token = SignInOnTheWeb(game);
+            var token = game.SignInOnTheWeb();
             Assert.Equal(game.Backend.FindUserByUsername("alice").Uuid, JWTTokenDecoder.ExtractUserIDFromToken(token.AccessToken));
 
             controller.AttemptAuthenticate();
@@ -85,15 +69,15 @@ namespace Security.Tests
             Assert.Contains("access_denied", failure);
 
             // A failed attempt leaves room for the next one (the login screen's Retry).
-            Assert.NotNull(SignInOnTheWeb(game));
+            Assert.NotNull(game.SignInOnTheWeb());
         }
 
         [Fact]
         public void SharedLoginExchangeSwitchesAGuestButNotARealAccount()
         {
-            using var game = StartAsGuest();
+            using var game = new Game().StartAsGuest();
             var manager = game.Manager;
-            Assert.Null(game.Await(manager.LoginService.LoginWithBrowserToken(SignInOnTheWeb(game))));
+            Assert.Null(game.Await(manager.LoginService.LoginWithBrowserToken(game.SignInOnTheWeb())));
             var alice = Assert.Single(manager.LoginAccessController.GetUsersFromSharedKeystore(true, "PROD").users);
             Assert.IsType<InvalidLoginOperationException>(game.Await(manager.LoginService.LoginWithSharedLoginUser(alice)));
 
@@ -113,7 +97,7 @@ namespace Security.Tests
         [Fact]
         public void ExpiredSessionIsRefreshedAtStartAndARefusedRefreshStillGoesOn()
         {
-            using var game = StartAsGuest();
+            using var game = new Game().StartAsGuest();
             var guest = game.Manager.LoginAccessController.CurrentUserID;
 
             game.EditSession(session => session["token"]["expires_at"] = 0);
@@ -136,7 +120,7 @@ namespace Security.Tests
         [Fact]
         public void LogoutSynchronizesRemovesProfilesRevokesAndClearsTheSession()
         {
-            using var game = StartAsGuest();
+            using var game = new Game().StartAsGuest();
             var manager = game.Manager;
             ((SyncProfileManager)manager.ProfileManager).Add(new Profile("anna", "Anna"));
             var temporaryState = manager.ProfileStateManagerFactory.Create(new Profile());
