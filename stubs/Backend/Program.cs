@@ -2,42 +2,43 @@
 using System;
 using System.Threading;
 
-namespace BackendStandIn;
-
-internal static class Program
+namespace BackendStandIn
 {
-    static int Main(string[] args)
+    internal static class Program
     {
-        var port = 5080;
-        var account = "player";
-        for (var i = 0; i < args.Length; i += 2)
+        static int Main(string[] args)
         {
-            var value = i + 1 < args.Length ? args[i + 1] : "";
-            if (args[i] == "--port" && int.TryParse(value, out var p) && p >= 0 && p <= 65535)
+            var port = 5080;
+            var account = "player";
+            for (var i = 0; i < args.Length; i += 2)
             {
-                port = p;
+                var value = i + 1 < args.Length ? args[i + 1] : "";
+                if (args[i] == "--port" && int.TryParse(value, out var p) && p >= 0 && p <= 65535)
+                {
+                    port = p;
+                }
+                else if (args[i] == "--account" && value.Length > 0)
+                {
+                    account = value;
+                }
+                else
+                {
+                    Console.Error.WriteLine($"Unknown or incomplete argument: {args[i]}");
+                    Console.Error.WriteLine("Usage: Backend [--port 5080] [--account player]");
+                    return 2;
+                }
             }
-            else if (args[i] == "--account" && value.Length > 0)
-            {
-                account = value;
-            }
-            else
-            {
-                Console.Error.WriteLine($"Unknown or incomplete argument: {args[i]}");
-                Console.Error.WriteLine("Usage: Backend [--port 5080] [--account player]");
-                return 2;
-            }
-        }
 
-        using var server = BackendServer.Start(port, account);
-        using var stopped = new ManualResetEventSlim();
-        Console.CancelKeyPress += (sender, e) =>
-        {
-            e.Cancel = true;
-            stopped.Set();
-        };
-        Console.WriteLine($"Backend stand-in on {server.BaseUrl} (sign-in account \"{account}\")");
-        stopped.Wait();
-        return 0;
+            using var server = BackendServer.Start(port, account);
+            using var stopped = new ManualResetEventSlim();
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                stopped.Set();
+            };
+            Console.WriteLine($"Backend stand-in on {server.BaseUrl} (sign-in account \"{account}\")");
+            stopped.Wait();
+            return 0;
+        }
     }
 }

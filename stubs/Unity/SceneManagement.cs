@@ -3,159 +3,160 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace UnityEngine.SceneManagement;
-
-public enum LoadSceneMode
+namespace UnityEngine.SceneManagement
 {
-    Single = 0,
-    Additive = 1,
-}
-
-internal sealed class SceneData(string name)
-{
-    public readonly string name = name;
-    public bool loaded = true;
-    public bool unloadPending;
-}
-
-public struct Scene
-{
-    internal readonly SceneData data;
-
-    internal Scene(SceneData data)
+    public enum LoadSceneMode
     {
-        this.data = data;
+        Single = 0,
+        Additive = 1,
     }
 
-    public string name => data?.name;
-}
-
-public static class SceneManager
-{
-    /// <summary>A load (Name, Mode) or an unload (Unload), done in the next Tick.</summary>
-    private sealed record PendingOperation(string Name, LoadSceneMode Mode, SceneData Unload)
+    internal sealed class SceneData(string name)
     {
-        public AsyncOperation Operation { get; } = new();
+        public readonly string name = name;
+        public bool loaded = true;
+        public bool unloadPending;
     }
 
-    private static readonly List<SceneData> loadedScenes = new();
-    private static readonly List<PendingOperation> pending = new();
-    private static SceneData activeScene;
-
-    internal static SceneData DontDestroyOnLoadScene { get; private set; }
-
-    /// <summary>Loads on the next Tick; Single mode first unloads the loaded scenes.</summary>
-    public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+    public struct Scene
     {
-        if (!EngineHost.IsSceneRegistered(sceneName))
+        internal readonly SceneData data;
+
+        internal Scene(SceneData data)
         {
-            Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+            this.data = data;
         }
-        var operation = new PendingOperation(sceneName, mode, null);
-        pending.Add(operation);
-        return operation.Operation;
+
+        public string name => data?.name;
     }
 
-    public static AsyncOperation UnloadSceneAsync(string sceneName)
+    public static class SceneManager
     {
-        var named = loadedScenes.Where(s => s.name == sceneName).ToList();
-        if (named.Count > 0 && named.All(s => s.unloadPending))
+        /// <summary>A load (Name, Mode) or an unload (Unload), done in the next Tick.</summary>
+        private sealed record PendingOperation(string Name, LoadSceneMode Mode, SceneData Unload)
         {
-            // Already being unloaded.
-            return null;
+            public AsyncOperation Operation { get; } = new();
         }
-        if (named.Count == 0)
-        {
-            throw new ArgumentException("Scene to unload is invalid");
-        }
-        if (loadedScenes.Count(s => !s.unloadPending) <= 1)
-        {
-            Debug.LogError("Unloading the last loaded scene " + sceneName + ", is not supported. Please use SceneManager.LoadScene()/EditorSceneManager.OpenScene() to switch to another scene.");
-            return null;
-        }
-        var operation = new PendingOperation(null, default, named.First(s => !s.unloadPending));
-        operation.Unload.unloadPending = true;
-        pending.Add(operation);
-        return operation.Operation;
-    }
 
-    [Obsolete("Use SceneManager.sceneCount and SceneManager.GetSceneAt(int index) to loop the all scenes instead.")]
-    public static Scene[] GetAllScenes() => loadedScenes.Select(s => new Scene(s)).ToArray();
+        private static readonly List<SceneData> loadedScenes = new();
+        private static readonly List<PendingOperation> pending = new();
+        private static SceneData activeScene;
 
-    internal static SceneData SceneForNewObjects()
-    {
-        if (activeScene == null)
+        internal static SceneData DontDestroyOnLoadScene { get; private set; }
+
+        /// <summary>Loads on the next Tick; Single mode first unloads the loaded scenes.</summary>
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
-            // Unity always has a scene open; objects made before any load land in an untitled one.
-            activeScene = new SceneData("");
-            loadedScenes.Add(activeScene);
-        }
-        return activeScene;
-    }
-
-    internal static void ResetState()
-    {
-        loadedScenes.Clear();
-        pending.Clear();
-        activeScene = null;
-        DontDestroyOnLoadScene = new SceneData("DontDestroyOnLoad");
-    }
-
-    internal static void ProcessPending()
-    {
-        var batch = pending.ToArray();
-        pending.Clear();
-        foreach (var operation in batch)
-        {
-            if (operation.Unload != null)
+            if (!EngineHost.IsSceneRegistered(sceneName))
             {
-                UnloadNow(operation.Unload);
+                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
             }
-            else
-            {
-                LoadNow(operation.Name, operation.Mode);
-            }
-            operation.Operation.Complete();
+            var operation = new PendingOperation(sceneName, mode, null);
+            pending.Add(operation);
+            return operation.Operation;
         }
-    }
 
-    private static void LoadNow(string name, LoadSceneMode mode)
-    {
-        if (mode == LoadSceneMode.Single)
+        public static AsyncOperation UnloadSceneAsync(string sceneName)
         {
-            foreach (var scene in loadedScenes.ToArray())
+            var named = loadedScenes.Where(s => s.name == sceneName).ToList();
+            if (named.Count > 0 && named.All(s => s.unloadPending))
             {
-                DestroySceneObjects(scene);
+                // Already being unloaded.
+                return null;
             }
+            if (named.Count == 0)
+            {
+                throw new ArgumentException("Scene to unload is invalid");
+            }
+            if (loadedScenes.Count(s => !s.unloadPending) <= 1)
+            {
+                Debug.LogError("Unloading the last loaded scene " + sceneName + ", is not supported. Please use SceneManager.LoadScene()/EditorSceneManager.OpenScene() to switch to another scene.");
+                return null;
+            }
+            var operation = new PendingOperation(null, default, named.First(s => !s.unloadPending));
+            operation.Unload.unloadPending = true;
+            pending.Add(operation);
+            return operation.Operation;
+        }
+
+        [Obsolete("Use SceneManager.sceneCount and SceneManager.GetSceneAt(int index) to loop the all scenes instead.")]
+        public static Scene[] GetAllScenes() => loadedScenes.Select(s => new Scene(s)).ToArray();
+
+        internal static SceneData SceneForNewObjects()
+        {
+            if (activeScene == null)
+            {
+                // Unity always has a scene open; objects made before any load land in an untitled one.
+                activeScene = new SceneData("");
+                loadedScenes.Add(activeScene);
+            }
+            return activeScene;
+        }
+
+        internal static void ResetState()
+        {
             loadedScenes.Clear();
+            pending.Clear();
             activeScene = null;
+            DontDestroyOnLoadScene = new SceneData("DontDestroyOnLoad");
         }
-        var loading = new SceneData(name);
-        loadedScenes.Add(loading);
-        activeScene ??= loading;
-        EngineHost.BuildScene(loading);
-    }
 
-    private static void UnloadNow(SceneData scene)
-    {
-        if (!scene.loaded)
+        internal static void ProcessPending()
         {
-            return;
+            var batch = pending.ToArray();
+            pending.Clear();
+            foreach (var operation in batch)
+            {
+                if (operation.Unload != null)
+                {
+                    UnloadNow(operation.Unload);
+                }
+                else
+                {
+                    LoadNow(operation.Name, operation.Mode);
+                }
+                operation.Operation.Complete();
+            }
         }
-        DestroySceneObjects(scene);
-        loadedScenes.Remove(scene);
-        if (activeScene == scene)
-        {
-            activeScene = loadedScenes.FirstOrDefault();
-        }
-    }
 
-    private static void DestroySceneObjects(SceneData scene)
-    {
-        foreach (var root in EngineHost.RootsInScene(scene))
+        private static void LoadNow(string name, LoadSceneMode mode)
         {
-            EngineHost.DestroyNow(root);
+            if (mode == LoadSceneMode.Single)
+            {
+                foreach (var scene in loadedScenes.ToArray())
+                {
+                    DestroySceneObjects(scene);
+                }
+                loadedScenes.Clear();
+                activeScene = null;
+            }
+            var loading = new SceneData(name);
+            loadedScenes.Add(loading);
+            activeScene ??= loading;
+            EngineHost.BuildScene(loading);
         }
-        scene.loaded = false;
+
+        private static void UnloadNow(SceneData scene)
+        {
+            if (!scene.loaded)
+            {
+                return;
+            }
+            DestroySceneObjects(scene);
+            loadedScenes.Remove(scene);
+            if (activeScene == scene)
+            {
+                activeScene = loadedScenes.FirstOrDefault();
+            }
+        }
+
+        private static void DestroySceneObjects(SceneData scene)
+        {
+            foreach (var root in EngineHost.RootsInScene(scene))
+            {
+                EngineHost.DestroyNow(root);
+            }
+            scene.loaded = false;
+        }
     }
 }

@@ -3,52 +3,53 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace UnityEngine;
-
-[Serializable]
-public struct Color(float r, float g, float b, float a)
+namespace UnityEngine
 {
-    public float r = r;
-    public float g = g;
-    public float b = b;
-    public float a = a;
+    [Serializable]
+    public struct Color(float r, float g, float b, float a)
+    {
+        public float r = r;
+        public float g = g;
+        public float b = b;
+        public float a = a;
 
-    public static Color white => new(1f, 1f, 1f, 1f);
-}
+        public static Color white => new(1f, 1f, 1f, 1f);
+    }
 
-public sealed class Sprite : Object
-{
-}
+    public sealed class Sprite : Object
+    {
+    }
 
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class SerializeField : Attribute
-{
-}
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute
+    {
+    }
 
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class HideInInspector : Attribute
-{
-}
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class HideInInspector : Attribute
+    {
+    }
 
-[AttributeUsage(AttributeTargets.Class, Inherited = false)]
-public sealed class CreateAssetMenuAttribute : Attribute
-{
-    public string menuName { get; set; }
-    public string fileName { get; set; }
-    public int order { get; set; }
-}
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public sealed class CreateAssetMenuAttribute : Attribute
+    {
+        public string menuName { get; set; }
+        public string fileName { get; set; }
+        public int order { get; set; }
+    }
 
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent(Type requiredComponent) : Attribute
-{
-    public Type m_Type0 = requiredComponent;
-}
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent(Type requiredComponent) : Attribute
+    {
+        public Type m_Type0 = requiredComponent;
+    }
 
-public class WWWForm
-{
-    private readonly List<string> fields = new();
+    public class WWWForm
+    {
+        private readonly List<string> fields = new();
 
-    public void AddField(string fieldName, string value) => fields.Add(Uri.EscapeDataString(fieldName) + "=" + Uri.EscapeDataString(value ?? ""));
+        public void AddField(string fieldName, string value) => fields.Add(Uri.EscapeDataString(fieldName) + "=" + Uri.EscapeDataString(value ?? ""));
 
-    public byte[] data => Encoding.UTF8.GetBytes(string.Join("&", fields));
+        public byte[] data => Encoding.UTF8.GetBytes(string.Join("&", fields));
+    }
 }
