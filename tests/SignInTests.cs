@@ -106,6 +106,9 @@ namespace Security.Tests
             Assert.True(game.Logged("OnRefreshExpiredSessionSuccess"));
             Assert.False(game.Manager.LoginAccessController.SessionExpired);
             Assert.Equal(guest, game.Manager.LoginAccessController.CurrentUserID);
+            game.EditSession(session => session["token"]["expires_at"] = 0);
+            game.Start();
+            game.Until(() => game.Logged("OnRefreshExpiredSessionSuccess"), "the second refresh");
 
             game.EditSession(session =>
             {
