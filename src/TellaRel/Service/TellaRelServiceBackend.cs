@@ -1,10 +1,9 @@
 using System;
-using System.Threading;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
-using UniRx;
 using UnityEngine;
 using UnityEngine.Networking;
+using VALROVIA.Backend;
 using VALROVIA.Backend.Authenticator;
 using VALROVIA.Backend.OAuth;
 
@@ -47,7 +46,7 @@ namespace TellaRel.Service
 
         public IObservable<AuthorizationToken> SharedLoginTokenExchange(string idToken, string deviceSecret, string clientId)
         {
-            return ToObservable(async () =>
+            return ObservableCall.From(async () =>
             {
                 Debug.Log(nameof(TellaRelServiceBackend) + ".SharedLoginTokenExchange");
                 var form = new WWWForm();
@@ -62,7 +61,7 @@ namespace TellaRel.Service
 
         public IObservable<UserData> GetUserData(string userId)
         {
-            return ToObservable(async () =>
+            return ObservableCall.From(async () =>
             {
                 Debug.Log(nameof(TellaRelServiceBackend) + ".GetUserData userId:" + userId);
                 var text = await Send(UnityWebRequest.Get(endPointSettings.UserDataEndPoint), true);
@@ -96,46 +95,6 @@ namespace TellaRel.Service
                 await request.SendWebRequest();
                 return request.downloadHandler.text;
             }
-        }
-
-        /// <summary>
-        /// Runs the call once per subscriber and emits its one result; disposing the subscription
-        /// drops the result but does not stop the request.
-        /// </summary>
-        private static IObservable<T> ToObservable<T>(Func<UniTask<T>> call)
-        {
-            return Observable.Create<T>(observer =>
-            {
-                var cancellation = new CancellationTokenSource();
-                Run(call, observer, cancellation.Token).Forget();
-                return Disposable.Create(cancellation.Cancel);
-            });
-        }
-
-        private static async UniTaskVoid Run<T>(Func<UniTask<T>> call, IObserver<T> observer, CancellationToken cancellationToken)
-        {
-            T result;
-            try
-            {
-                result = await call();
-            }
-            catch (Exception e)
-            {
-                if (!cancellationToken.IsCancellationRequested)
-                {
-                    observer.OnError(e);
-                }
-
-                return;
-            }
-
-            if (cancellationToken.IsCancellationRequested)
-            {
-                return;
-            }
-
-            observer.OnNext(result);
-            observer.OnCompleted();
         }
     }
 }

@@ -108,83 +108,41 @@ namespace VALROVIA.Backend.OAuth
 
         public IObservable<AuthorizationToken> RefreshToken()
         {
-            return Observable.Create<AuthorizationToken>(observer =>
+            return ObservableCall.From(async () =>
             {
-                var cancellation = new CancellationTokenSource();
-                Refresh(observer, cancellation.Token).Forget();
-                return Disposable.Create(cancellation.Cancel);
-            });
-        }
-
-        private async UniTaskVoid Refresh(IObserver<AuthorizationToken> observer, CancellationToken cancellationToken)
-        {
-            var current = baseManager.CurrentToken;
-            if (current == null || string.IsNullOrEmpty(current.RefreshToken))
-            {
-                observer.OnError(new InvalidOperationException("There is no token to refresh."));
-                return;
-            }
-
-            AuthorizationToken refreshed;
-            try
-            {
-                refreshed = await baseManager.RequestRefreshedToken(current.RefreshToken);
-            }
-            catch (Exception e)
-            {
-                if (!cancellationToken.IsCancellationRequested)
+                var current = baseManager.CurrentToken;
+                if (current == null || string.IsNullOrEmpty(current.RefreshToken))
                 {
-                    observer.OnError(e);
+                    throw new InvalidOperationException("There is no token to refresh.");
                 }
 
-                return;
-            }
-
-            if (cancellationToken.IsCancellationRequested)
-            {
-                return;
-            }
-
-            // Renewed in place: the saved session holds this same token object.
-            current.Refresh(refreshed);
-            observer.OnNext(current);
-            observer.OnCompleted();
+                // Renewed in place: the saved session holds this same token object.
+                current.Refresh(await baseManager.RequestRefreshedToken(current.RefreshToken));
+                return current;
+            });
         }
 
         public IObservable<bool> RevokeToken()
         {
-            return Observable.Create<bool>(observer =>
+            return ObservableCall.From(async () =>
             {
-                var cancellation = new CancellationTokenSource();
-                Revoke(observer, cancellation.Token).Forget();
-                return Disposable.Create(cancellation.Cancel);
-            });
-        }
+                var current = baseManager.CurrentToken;
+                if (current == null || string.IsNullOrEmpty(current.AccessToken))
+                {
+                    return true;
+                }
 
-        private async UniTaskVoid Revoke(IObserver<bool> observer, CancellationToken cancellationToken)
-        {
-            var current = baseManager.CurrentToken;
-            var revoked = true;
-            if (current != null && !string.IsNullOrEmpty(current.AccessToken))
-            {
                 try
                 {
                     await baseManager.Revoke(current);
+                    return true;
                 }
                 catch (Exception e)
                 {
                     Debug.Log("OAuthRxManager.RevokeToken failed: " + DescribeFailure(e));
-                    revoked = false;
+                    return false;
                 }
-            }
-
-            if (cancellationToken.IsCancellationRequested)
-            {
-                return;
-            }
-
-            observer.OnNext(revoked);
-            observer.OnCompleted();
+            });
         }
 
         private bool UseFullScreenBrowser()
