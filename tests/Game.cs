@@ -97,9 +97,9 @@ namespace Security.Tests
             Button(name).onClick.Invoke();
         }
 
-        public Game StartAsGuest()
+        public Game StartAsGuest(Action beforeLoad = null)
         {
-            Start();
+            Start(beforeLoad: beforeLoad);
             Until(() => Button("LoginOrSignup") != null, "the subscription menu");
             return this;
         }

@@ -16,13 +16,6 @@ namespace Security.Tests
 {
     public class PlatformTests
     {
-        private static Game StartAsGuest(Game game, Action beforeLoad = null)
-        {
-            game.Start(beforeLoad: beforeLoad);
-            game.Until(() => game.Button("LoginOrSignup") != null, "the subscription menu");
-            return game;
-        }
-
         private static string[] Calls(string plugin = "AndroidBrowserWithGoogleSignIn") => AndroidJavaObject.Calls
             .Where(c => c.target.EndsWith("browser." + plugin))
             .Select(c => c.member + "(" + string.Join(",", c.args.Select(a => a is AndroidJavaObject ? "activity" : a)) + ")")
@@ -33,7 +26,7 @@ namespace Security.Tests
         {
             using var game = new Game();
             game.EditSettings(s => s.Replace("SystemBrowser", "FullScreen"));
-            StartAsGuest(game, () =>
+            game.StartAsGuest(() =>
             {
                 Application.isEditor = false;
                 Application.platform = RuntimePlatform.Android;
@@ -115,7 +108,7 @@ namespace Security.Tests
         [Fact]
         public void TextsComeFromTheTellaRelTableWithTheirArguments()
         {
-            using var game = StartAsGuest(new Game());
+            using var game = new Game().StartAsGuest();
             var manager = game.Manager;
             Assert.Equal("Grown-ups only: press Red in this order.", manager.LocalizeText("parent_gate_instruction", "Red"));
             var logout = manager.LoginAccessController.LogoutWithUserDialog(manager.UserDialogManager, "Anna");
@@ -183,19 +176,19 @@ namespace Security.Tests
         [Fact]
         public void GameStartAppliesTheOrientationSettings()
         {
-            using var game = StartAsGuest(new Game());
+            using var game = new Game().StartAsGuest();
             Screen.orientation = ScreenOrientation.Portrait;
             game.Manager.GoToGame();
             Assert.Equal(ScreenOrientation.LandscapeLeft, Screen.orientation);
             Assert.False(Screen.autorotateToPortrait || Screen.autorotateToPortraitUpsideDown);
 
             game.EditSettings(s => s.Replace("Orientation\": false", "Orientation\": true"));
-            StartAsGuest(game).Manager.GoToGame();
+            game.StartAsGuest().Manager.GoToGame();
             Assert.Equal(ScreenOrientation.AutoRotation, Screen.orientation);
             Assert.True(Screen.autorotateToPortraitUpsideDown);
 
             game.EditSettings(s => s.Replace("Complete\": true", "Complete\": false"));
-            StartAsGuest(game);
+            game.StartAsGuest();
             Screen.orientation = ScreenOrientation.Portrait;
             game.Manager.GoToGame();
             Assert.Equal(ScreenOrientation.Portrait, Screen.orientation);
