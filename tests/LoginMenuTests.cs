@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading;
+using Ralvania.Profiles;
+using Ralvania.Profiles.Synchronization;
 using Cysharp.Threading.Tasks;
 using TellaRel;
 using TellaRel.Login;
@@ -216,6 +219,18 @@ namespace Security.Tests
             Assert.False(manager.LoginAccessController.LoggedIn);
             Assert.Equal(SessionData.AccessType.None, manager.Session.Data.accessType);
             Assert.True(game.Logged("Analytics event: Authenticate Error"));
+
+            // A real account whose profiles can't be synchronized (here: a cancelled sync) fails too.
+            game.EditSettings(settings => settings.Replace("/api/nowhere", "/api/user"));
+            game.StartAsGuest();
+            ((SyncProfileManager)game.Manager.ProfileManager).Add(new Profile("anna", "Anna"));
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            error = game.Await(game.Manager.LoginService.LoginWithBrowserToken(game.SignInOnTheWeb(), cancelled.Token),
+                () => game.Button("Ok")?.onClick.Invoke());
+            Assert.IsType<LoginException>(error);
+            Assert.True(game.Logged("Analytics event: Authenticate SynchronizeProfiles Error"));
+            Assert.False(game.Manager.LoginAccessController.LoggedIn);
         }
 
         [Fact]
