@@ -9,6 +9,7 @@ using TellaRel.Runtime.Login.Utilities;
 using UniRx;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using valrovia.ViewSystem;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -271,6 +272,51 @@ namespace Security.Tests
             Assert.Equal((ScreenOrientation.LandscapeLeft, false), (Screen.orientation, Screen.autorotateToPortrait));
             Assert.Contains(Object.FindObjectsOfType<View>(), view => view.name == "TransitionSpinner");
             game.Until(() => game.SceneLoaded("TellaRelAppsHub") && !game.SceneLoaded("TellaRelSubscriptionMenu") && !Moving, "the apps hub");
+        }
+
+        [Fact]
+        public void ParentGateScreenCompletesWhenPassedAndItsCloseButtonGoesToTheGame()
+        {
+            using var game = new Game().StartAsGuest();
+            T Add<T>(Component parent, string name) where T : Component
+            {
+                var node = new GameObject(name);
+                node.transform.SetParent(parent.transform);
+                return node.AddComponent<T>();
+            }
+            ParentGateController screen = null;
+            EngineHost.RegisterScene("ParentGateScreen", () =>
+            {
+                screen = new GameObject("Screen").AddComponent<ParentGateController>();
+                var view = Add<ParentGateView>(screen, "ParentGate");
+                view.gameObject.SetActive(false);
+                var buttons = new[] { "Blue", "Red", "Green" }.Select(name =>
+                {
+                    var button = Add<Button>(view, name);
+                    var gateButton = button.gameObject.AddComponent<ParentGateButton>();
+                    EngineHost.SetField(gateButton, "button", button);
+                    foreach (var image in new[] { "shape", "background", "embossShadow", "embossHighlight" })
+                    {
+                        EngineHost.SetField(gateButton, image, Add<Image>(button, image));
+                    }
+                    return gateButton;
+                }).ToArray();
+                EngineHost.SetField(view, "instruction", Add<Text>(view, "Instruction"));
+                EngineHost.SetField(view, "closeButton", Add<Button>(view, "Close"));
+                EngineHost.SetField(view, "buttons", buttons);
+                EngineHost.SetField(screen, "screen", view);
+            });
+            SceneManager.LoadSceneAsync("ParentGateScreen", LoadSceneMode.Additive);
+            game.Until(() => screen != null, "the screen");
+
+            var completed = false;
+            screen.Launch(game.Manager, new ParentGateScreenLaunchData(true)).Subscribe(_ => completed = true);
+            game.PassParentGate();
+            game.Until(() => completed, "the completed gate");
+
+            screen.Launch(game.Manager, new ParentGateScreenLaunchData(true));
+            game.Click("Close");
+            game.Until(() => game.Logged("Start game session"), "the game");
         }
     }
 }
