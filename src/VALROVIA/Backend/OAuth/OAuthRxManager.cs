@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using UniRx;
@@ -38,7 +37,7 @@ namespace VALROVIA.Backend.OAuth
                 // The state ties the redirect to this attempt; redirects of earlier, abandoned
                 // attempts are ignored.
                 var state = Guid.NewGuid().ToString("N");
-                var cancellation = new CancellationTokenSource();
+                var exchange = new MultipleAssignmentDisposable();
                 Action<string> onDeepLink = null;
                 onDeepLink = url =>
                 {
@@ -62,7 +61,7 @@ namespace VALROVIA.Backend.OAuth
                         return;
                     }
 
-                    ExchangeCode(code, observer, cancellation.Token).Forget();
+                    exchange.Disposable = ObservableCall.From(() => ExchangeCode(code)).Subscribe(observer);
                 };
 
                 // Subscribed before the browser opens, so an immediate redirect is not missed.
@@ -73,37 +72,22 @@ namespace VALROVIA.Backend.OAuth
                 return Disposable.Create(() =>
                 {
                     Application.deepLinkActivated -= onDeepLink;
-                    cancellation.Cancel();
+                    exchange.Dispose();
                 });
             });
         }
 
-        private async UniTaskVoid ExchangeCode(string code, IObserver<AuthorizationToken> observer,
-            CancellationToken cancellationToken)
+        private async UniTask<AuthorizationToken> ExchangeCode(string code)
         {
-            AuthorizationToken token;
             try
             {
-                token = await baseManager.ExchangeCode(code);
+                return await baseManager.ExchangeCode(code);
             }
             catch (Exception e)
             {
                 Debug.LogException(e);
-                if (!cancellationToken.IsCancellationRequested)
-                {
-                    observer.OnError(new Exception("Sign-in failed: " + DescribeFailure(e)));
-                }
-
-                return;
+                throw new Exception("Sign-in failed: " + DescribeFailure(e));
             }
-
-            if (cancellationToken.IsCancellationRequested)
-            {
-                return;
-            }
-
-            observer.OnNext(token);
-            observer.OnCompleted();
         }
 
         public IObservable<AuthorizationToken> RefreshToken()
