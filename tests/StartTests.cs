@@ -43,6 +43,7 @@ namespace Security.Tests
             game.EditSettings(WithFreePlay);
             game.Start();
             game.Until(() => game.Logged("Start game session for profile auto"), "the game");
+            var guest = game.Manager.LoginAccessController.GetUsersFromSharedKeystore(true, "PROD").stubUsers.Single();
             Assert.Equal(AccessType.FreePlayWithoutIntroFlow, game.Manager.Session.Data.accessType);
             Assert.Equal(1, game.Manager.Session.Data.sessionCount);
             Assert.Single(game.Log, line => line.StartsWith("Analytics event: Start Game"));
@@ -59,6 +60,14 @@ namespace Security.Tests
             game.Until(() => game.SceneLoaded("TellaRelAppsHub"), "the apps hub");
             game.Start("tellarel://open?referrer_app=other");
             game.Until(() => game.Logged("Start game session for profile auto"), "the game for the referrer");
+            Assert.False(game.SceneLoaded("TellaRelAppsHub"));
+
+            // Nor for a student pass.
+            game.Backend.GrantFeature(guest.uuid, "tellarel_game");
+            game.Backend.GrantStudentPassCoupon(guest.uuid, "tellarel_game", "CLASS1", DateTime.UtcNow.AddDays(30));
+            Assert.Null(game.Await(game.Manager.LoginService.LoginWithSharedLoginUser(guest)));
+            game.Start();
+            game.Until(() => game.Logged("Start game session for profile auto"), "the student's game");
             Assert.False(game.SceneLoaded("TellaRelAppsHub"));
         }
 

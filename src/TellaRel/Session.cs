@@ -35,26 +35,14 @@ namespace TellaRel
                 return new SessionData();
             }
 
-            try
-            {
-                return JsonConvert.DeserializeObject<SessionData>(File.ReadAllText(path)) ?? new SessionData();
-            }
-            catch (Exception e)
-            {
-                // A damaged file starts a new session rather than stopping the app.
-                Debug.LogException(new Exception("Failed to read the saved session at " + path, e));
-                return new SessionData();
-            }
+            return JsonConvert.DeserializeObject<SessionData>(File.ReadAllText(path)) ?? new SessionData();
         }
 
         public void Save()
         {
             Data.userId = SavedUserId();
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            // Written beside and then moved over, so a crash mid-write leaves the old file whole.
-            var temporaryPath = path + ".tmp";
-            File.WriteAllText(temporaryPath, JsonConvert.SerializeObject(Data, Formatting.Indented));
-            File.Move(temporaryPath, path, true);
+            File.WriteAllText(path, JsonConvert.SerializeObject(Data, Formatting.Indented));
         }
 
         /// <summary>

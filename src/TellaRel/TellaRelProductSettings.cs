@@ -8,7 +8,6 @@ namespace TellaRel
     public enum FreeplayType
     {
         none,
-        freeplayAfterIntroFlow,
         freeplayWithoutIntroFlow
     }
 
