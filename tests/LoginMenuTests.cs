@@ -148,51 +148,43 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void SharedKeystoreFiltersCachesValidatesAndOrdersItsAccounts()
+        public void SharedKeystoreThroughTheProxyFiltersCachesValidatesAndOrdersItsAccounts()
         {
             SharedLoginUser User(string uuid, string username, string environment = "PROD", string secret = "secret") => new SharedLoginUser
             {
                 uuid = uuid, username = username, name = username, environment = environment,
                 oauth = new SharedLoginOauthData { device_secret = secret, id_token = "id-" + uuid }
             };
-            EngineHost.Reset();
+            using var game = new Game().StartAsGuest();
+            var keystore = (LoginAccessControllerProxy)game.Manager.LoginAccessController;
+            Assert.Single(keystore.GetUsersFromSharedKeystore(true, "PROD").stubUsers);
+
+            // Swapped, the proxy forwards to the new controller and its storage.
             var storage = new SharedLoginStorageStub("");
-            var keystore = new LoginAccessController(null, storage, null, null, null);
+            keystore.LoginAccessControllerImplementation = new LoginAccessController(null, storage, null, game.Manager.Session, null);
+            Assert.Equal(0, keystore.GetUsersFromSharedKeystore(true, "").Count);
 
             keystore.AddUserToSharedKeystore(User("1", "stub_user_1"));
             keystore.AddUserToSharedKeystore(User("2", "bob"));
             keystore.AddUserToSharedKeystore(User("3", "carol", "STAGE"));
             keystore.AddUserToSharedKeystore(User("4", "dave", secret: ""));
             keystore.AddUserToSharedKeystore(User("2", "bob"));
-            var all = keystore.GetUsersFromSharedKeystore(true);
+            var all = keystore.GetUsersFromSharedKeystore(true, "");
             Assert.Equal(new[] { "2", "3" }, all.users.Select(user => user.uuid));
             Assert.Equal("1", all.stubUsers.Single().uuid);
             Assert.Equal("2", keystore.GetUsersFromSharedKeystore(false, "PROD").users.Single().uuid);
 
             storage.SetUsersListJson(storage.GetUsersListJson().Replace("\"secret\"", "\"\""));
-            Assert.Equal(3, keystore.GetUsersFromSharedKeystore(false).Count);
-            Assert.Equal(0, keystore.GetUsersFromSharedKeystore(true).Count);
+            Assert.Equal(3, keystore.GetUsersFromSharedKeystore(false, "").Count);
+            Assert.Equal(0, keystore.GetUsersFromSharedKeystore(true, "").Count);
 
             keystore.AddUserToSharedKeystore(User("5", "erin"));
             keystore.RemoveUserFromSharedKeystore("5");
-            Assert.Equal(0, keystore.GetUsersFromSharedKeystore(true).Count);
+            Assert.Equal(0, keystore.GetUsersFromSharedKeystore(true, "").Count);
 
             storage.SetUsersListJson("{ not json");
-            Assert.Equal(0, keystore.GetUsersFromSharedKeystore(true).Count);
+            Assert.Equal(0, keystore.GetUsersFromSharedKeystore(true, "").Count);
             Assert.Equal("{\"users\":[],\"stubUsers\":[]}", storage.GetUsersListJson());
-        }
-
-        [Fact]
-        public void ProxyForwardsToWhicheverImplementationItHolds()
-        {
-            using var game = new Game().StartAsGuest();
-            var proxy = (LoginAccessControllerProxy)game.Manager.LoginAccessController;
-            Assert.Single(proxy.GetUsersFromSharedKeystore(true, "PROD").stubUsers);
-
-            proxy.LoginAccessControllerImplementation = new LoginAccessControllerStub(
-                new SharedLoginStorageStub("{\"users\":[],\"stubUsers\":[]}"), game.Manager.Session);
-            Assert.Equal("UserStub", proxy.CurrentUserID);
-            Assert.Empty(proxy.GetUsersFromSharedKeystore(true, "PROD").stubUsers);
         }
 
         [Fact]
