@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
+using TellaRel.DeepLink;
 using UniRx;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -159,35 +160,8 @@ namespace VALROVIA.Backend.OAuth
                 return false;
             }
 
-            parameters = ParseQuery(url);
+            parameters = AppInfoUtility.ParseQuery(url);
             return parameters.TryGetValue("state", out var receivedState) && receivedState == state;
-        }
-
-        private static Dictionary<string, string> ParseQuery(string url)
-        {
-            var parameters = new Dictionary<string, string>();
-            var start = url.IndexOf('?');
-            if (start < 0)
-            {
-                return parameters;
-            }
-
-            var end = url.IndexOf('#', start);
-            var query = end < 0 ? url.Substring(start + 1) : url.Substring(start + 1, end - start - 1);
-            foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
-            {
-                var separator = pair.IndexOf('=');
-                var key = separator < 0 ? pair : pair.Substring(0, separator);
-                var value = separator < 0 ? "" : pair.Substring(separator + 1);
-                parameters[Unescape(key)] = Unescape(value);
-            }
-
-            return parameters;
-        }
-
-        private static string Unescape(string text)
-        {
-            return Uri.UnescapeDataString(text.Replace('+', ' '));
         }
 
         private static string DescribeFailure(Exception e)
