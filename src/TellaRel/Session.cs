@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -35,7 +34,7 @@ namespace TellaRel
                 return new SessionData();
             }
 
-            return JsonConvert.DeserializeObject<SessionData>(File.ReadAllText(path)) ?? new SessionData();
+            return JsonConvert.DeserializeObject<SessionData>(File.ReadAllText(path));
         }
 
         public void Save()
@@ -56,15 +55,7 @@ namespace TellaRel
                 return string.Empty;
             }
 
-            try
-            {
-                return JWTTokenDecoder.ExtractUserIDFromToken(Data.token.AccessToken);
-            }
-            catch (Exception)
-            {
-                // Not a JWT (e.g. a stand-in controller's token): the id is left as it was.
-                return Data.userId;
-            }
+            return JWTTokenDecoder.ExtractUserIDFromToken(Data.token.AccessToken);
         }
 
         /// <summary>

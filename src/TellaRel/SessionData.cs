@@ -38,7 +38,7 @@ namespace TellaRel
         /// From the last user data received, so it still describes the last user after a logout.
         /// </summary>
         [JsonIgnore]
-        public bool IsStubUser => userData?.user?.IsStub() ?? false;
+        public bool IsStubUser => userData?.user.IsStub() ?? false;
 
         /// <summary>
         /// The default is no user id, so a logged-out session is not taken for a user who must

@@ -1,6 +1,5 @@
 using Cysharp.Threading.Tasks;
 using DragonBox.Analytics;
-using Ralvania.Profiles;
 using Ralvania.Profiles.Session;
 using Ralvania.Profiles.Synchronization;
 using Ralvania.Profiles.Synchronization.State;
@@ -39,13 +38,6 @@ namespace TellaRel
             DontDestroyOnLoad(gameObject);
 
             manager.Settings = Resources.Load<TellaRelProductSettings>(settingsResourcePath);
-            if (!manager.Settings)
-            {
-                // Initialize reports the missing settings.
-                manager.Initialize().Forget();
-                return;
-            }
-
             var session = new Session();
             manager.Session = session;
             manager.Analytics = new LogAnalytics();

@@ -51,8 +51,7 @@ namespace TellaRel
                 {"title", title},
                 {"message", message},
                 {"ok", ok},
-                {"cancel", cancel},
-                {"escapable", escapable}
+                {"cancel", cancel}
             });
         }
 

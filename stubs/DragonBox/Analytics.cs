@@ -24,7 +24,7 @@ namespace DragonBox.Analytics
     /// </summary>
     public class LogAnalytics : IAnalytics
     {
-        public void LogEvent(string eventName, Dictionary<string, object> parameters = null)
+        public void LogEvent(string eventName, Dictionary<string, object> parameters)
         {
             var message = "Analytics event: " + eventName;
             if (parameters != null && parameters.Count > 0)

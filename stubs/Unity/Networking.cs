@@ -26,7 +26,6 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             ConnectionError,
             ProtocolError,
@@ -55,7 +54,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; } = new();
         public Result result { get; private set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
 
         public static UnityWebRequest Get(string uri) => new(uri, "GET", null, null);
 
@@ -130,7 +128,6 @@ namespace UnityEngine.Networking
 
         private void Finish(Outcome outcome, UnityWebRequestAsyncOperation operation)
         {
-            responseCode = outcome.Code;
             downloadHandler.data = outcome.Body;
             if (outcome.Error != null)
             {

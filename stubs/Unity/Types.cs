@@ -6,14 +6,8 @@ using System.Text;
 namespace UnityEngine
 {
     [Serializable]
-    public struct Color(float r, float g, float b, float a)
+    public struct Color
     {
-        public float r = r;
-        public float g = g;
-        public float b = b;
-        public float a = a;
-
-        public static Color white => new(1f, 1f, 1f, 1f);
     }
 
     public sealed class Sprite : Object

@@ -30,7 +30,7 @@ namespace UnityEngine.UI
 {
     public abstract class Graphic : MonoBehaviour
     {
-        public Color color { get; set; } = Color.white;
+        public Color color { get; set; }
     }
 
     public class Text : Graphic

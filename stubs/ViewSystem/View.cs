@@ -11,15 +11,12 @@ namespace valrovia.ViewSystem
     /// </summary>
     public class View : MonoBehaviour
     {
-        private bool? visible;
         private int change;
 
         public bool Visible
         {
-            get => visible ?? gameObject.activeSelf;
             set
             {
-                visible = value;
                 change++;
                 gameObject.SetActive(value);
             }
@@ -31,7 +28,6 @@ namespace valrovia.ViewSystem
 
         public void SetVisible(bool visible)
         {
-            this.visible = visible;
             var thisChange = ++change;
             if (visible)
             {

@@ -25,7 +25,7 @@ namespace TellaRel.DeepLink
         internal static Dictionary<string, string> ParseQuery(string url)
         {
             var parameters = new Dictionary<string, string>();
-            var start = url?.IndexOf('?') ?? -1;
+            var start = url.IndexOf('?');
             if (start < 0)
             {
                 return parameters;

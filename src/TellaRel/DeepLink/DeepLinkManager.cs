@@ -8,7 +8,6 @@ namespace TellaRel.DeepLink
     public class DeepLinkManager
     {
         private readonly TellaRelManager manager;
-        private bool listening;
 
         public DeepLinkManager(TellaRelManager manager)
         {
@@ -17,12 +16,6 @@ namespace TellaRel.DeepLink
 
         public void HandleLaunchUrl()
         {
-            if (listening)
-            {
-                return;
-            }
-
-            listening = true;
             Application.deepLinkActivated += OnDeepLinkActivated;
         }
 

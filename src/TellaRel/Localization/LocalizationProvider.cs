@@ -22,7 +22,7 @@ namespace TellaRel.Localization
             }
 
             LocalizationSettings.SelectedLocale = locale;
-            Debug.Log("LocalizationProvider selected locale: " + locale?.Identifier.Code);
+            Debug.Log("LocalizationProvider selected locale: " + locale.Identifier.Code);
             return UniTask.CompletedTask;
         }
 

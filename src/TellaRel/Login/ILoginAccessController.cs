@@ -24,8 +24,8 @@ namespace TellaRel.Login
         bool LoggingIn { get; }
         bool SessionExpired { get; }
 
-        UniTask<AuthorizationToken> RefreshSession(CancellationToken cancellationToken = default);
-        UniTask<AuthorizationToken> Login(CancellationToken cancellationToken = default);
+        UniTask<AuthorizationToken> RefreshSession(CancellationToken cancellationToken);
+        UniTask<AuthorizationToken> Login(CancellationToken cancellationToken);
         UniTask<string> Logout(CancellationToken cancellationToken = default, bool forceLogout = false);
         void LoadSession();
         void AttemptAuthenticate();

@@ -68,8 +68,7 @@ namespace TellaRel.Login
                     Manager.LocalizeText("login"),
                     Manager.LocalizeText("login_signup_or_skip_message"),
                     Manager.LocalizeText("signup_or_login"),
-                    skipLogin ? Manager.LocalizeText("skip") : null,
-                    skipLogin)
+                    skipLogin ? Manager.LocalizeText("skip") : null)
                 .Subscribe(signupOrLogin =>
                 {
                     if (signupOrLogin)
@@ -150,7 +149,7 @@ namespace TellaRel.Login
             choice = null;
             Screen.OnCancelLoginClick -= OnCancel;
             Screen.OnRetryLoginClick -= OnRetry;
-            if (Manager != null && Manager.LoginAccessController != null)
+            if (Manager != null)
             {
                 Manager.LoginAccessController.OnSuccessfulAuthentication -= OnSuccessfulAuthentication;
                 Manager.LoginAccessController.OnFailedAuthentication -= OnFailedAuthentication;

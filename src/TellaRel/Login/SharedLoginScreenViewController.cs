@@ -8,14 +8,11 @@ namespace TellaRel.Login
     public class SharedLoginScreenLaunchData : ScreenLaunchData
     {
         /// <summary>
-        /// Whether the user may leave without logging in. This screen offers no such way out:
-        /// declining the account means logging in another way, which the caller decides.
+        /// skipLogin is not used: this screen offers no way out without logging in; declining the
+        /// account means logging in another way, which the caller decides.
         /// </summary>
-        public bool SkipLogin { get; }
-
         public SharedLoginScreenLaunchData(bool skipLogin)
         {
-            SkipLogin = skipLogin;
         }
     }
 

@@ -3,7 +3,6 @@ namespace TellaRel.Service
     public enum BackendEnvironment
     {
         PROD,
-        STAGE,
-        DEV
+        STAGE
     }
 }

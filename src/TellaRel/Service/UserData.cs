@@ -26,14 +26,13 @@ namespace TellaRel.Service
             /// </summary>
             public bool IsStub()
             {
-                return username != null && username.StartsWith("stub_user_");
+                return username.StartsWith("stub_user_");
             }
         }
 
         [Serializable]
         public class Subscription
         {
-            public string product_id;
             /// <summary>
             /// Unix time in milliseconds.
             /// </summary>
@@ -48,18 +47,18 @@ namespace TellaRel.Service
 
         public bool HasAccessToFeature(string featureName)
         {
-            return features != null && features.Contains(featureName);
+            return features.Contains(featureName);
         }
 
         public Subscription GetActiveSubscription()
         {
             var now = DateTime.UtcNow.ToUnixTimestampMilliseconds();
-            return subscriptions?.FirstOrDefault(s => s.active && s.expires_at > now);
+            return subscriptions.FirstOrDefault(s => s.active && s.expires_at > now);
         }
 
         public StudentPassFeatureCoupon GetValidStudentPassFeatureCoupon()
         {
-            return student_pass_coupons?.FirstOrDefault(c => c.IsValid());
+            return student_pass_coupons.FirstOrDefault(c => c.IsValid());
         }
 
         /// <summary>
@@ -69,13 +68,13 @@ namespace TellaRel.Service
         {
             return new SharedLoginUser
             {
-                username = user?.username,
-                uuid = user?.uuid,
-                name = user?.name,
+                username = user.username,
+                uuid = user.uuid,
+                name = user.name,
                 avatar = new UserAvatar(),
                 oauth = new SharedLoginOauthData
                 {
-                    expires = token?.ExpiresAt ?? 0,
+                    expires = token.ExpiresAt,
                     id_token = idToken,
                     device_secret = deviceSecret
                 },

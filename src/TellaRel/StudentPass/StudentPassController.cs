@@ -70,11 +70,6 @@ namespace TellaRel.StudentPass
         /// </summary>
         public SharedLoginUser FindStudentPassUserInSharedLogin()
         {
-            if (string.IsNullOrEmpty(pendingLaunchUserId))
-            {
-                return null;
-            }
-
             var users = manager.LoginAccessController.GetUsersFromSharedKeystore(true,
                 manager.BackendSettings.BackendEnvironment.ToString());
             return users.users.Concat(users.stubUsers).FirstOrDefault(user => user.uuid == pendingLaunchUserId);
@@ -91,16 +86,15 @@ namespace TellaRel.StudentPass
             pendingLaunchUserId = null;
 
             var signedIn = manager.LoginAccessController.LoggedIn
-                           && !string.IsNullOrEmpty(userId)
                            && manager.LoginAccessController.CurrentUserID == userId;
             Debug.Log($"ConfirmStudentPassUserIsSignedIn user_id:{userId} signedIn:{signedIn}");
             if (signedIn)
             {
-                onSuccess?.Invoke();
+                onSuccess();
             }
             else
             {
-                onFailure?.Invoke();
+                onFailure();
             }
         }
 
@@ -120,7 +114,7 @@ namespace TellaRel.StudentPass
         private static bool TryMatch(string url, string path, string parameterName, out string value)
         {
             value = null;
-            var schemeEnd = url?.IndexOf("://", StringComparison.Ordinal) ?? -1;
+            var schemeEnd = url.IndexOf("://", StringComparison.Ordinal);
             if (schemeEnd <= 0)
             {
                 return false;

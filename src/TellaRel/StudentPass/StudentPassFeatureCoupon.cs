@@ -9,7 +9,6 @@ namespace TellaRel.StudentPass
     public class StudentPassFeatureCoupon
     {
         public string code;
-        public string feature;
         /// <summary>
         /// Unix time in milliseconds.
         /// </summary>

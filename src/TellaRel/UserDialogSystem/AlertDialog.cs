@@ -19,7 +19,6 @@ namespace TellaRel.UserDialogSystem
         [SerializeField] private Text cancelLabel;
 
         private IObserver<bool> observer;
-        private bool escapable;
 
         protected override void OnRequestSubscribed(IObserver<bool> observer, Dictionary<string, object> parameters)
         {
@@ -32,7 +31,6 @@ namespace TellaRel.UserDialogSystem
             okLabel.text = GetText(parameters, "ok");
             cancelLabel.text = cancelText;
             cancelButton.gameObject.SetActive(!string.IsNullOrEmpty(cancelText));
-            escapable = parameters.TryGetValue("escapable", out var value) && (bool)value;
 
             okButton.onClick.AddListener(OnOkClicked);
             cancelButton.onClick.AddListener(OnCancelClicked);
@@ -41,14 +39,6 @@ namespace TellaRel.UserDialogSystem
         protected override void OnRequestDisposed()
         {
             ClearListeners();
-        }
-
-        protected override void OnRequestEscaped()
-        {
-            if (escapable)
-            {
-                Answer(false);
-            }
         }
 
         private static string GetText(Dictionary<string, object> parameters, string key)

@@ -13,13 +13,12 @@ namespace TellaRel.UserDialogSystem
         [SerializeField] private ParentGateView parentGate;
 
         private IObserver<ParentsGateDialogResult> observer;
-        private bool cancellable;
 
         protected override void OnRequestSubscribed(IObserver<ParentsGateDialogResult> observer,
             Dictionary<string, object> parameters)
         {
             this.observer = observer;
-            cancellable = (bool)parameters["cancellable"];
+            var cancellable = (bool)parameters["cancellable"];
             parentGate.ToggleCloseButton(cancellable);
             parentGate.OnInstructionAchieved += OnInstructionAchieved;
             parentGate.OnClose += OnClose;
@@ -30,14 +29,6 @@ namespace TellaRel.UserDialogSystem
         protected override void OnRequestDisposed()
         {
             RemoveListeners();
-        }
-
-        protected override void OnRequestEscaped()
-        {
-            if (cancellable)
-            {
-                Answer(ParentsGateDialogResult.Closed);
-            }
         }
 
         private void OnInstructionAchieved()

@@ -28,9 +28,10 @@ namespace TellaRel.UserDialogSystem
         protected abstract void OnRequestDisposed();
 
         /// <summary>
-        /// The platform's back action, which this host does not have; an escapable request
-        /// answers as if cancelled.
+        /// The platform's back action, which this host does not have.
         /// </summary>
-        protected abstract void OnRequestEscaped();
+        protected virtual void OnRequestEscaped()
+        {
+        }
     }
 }

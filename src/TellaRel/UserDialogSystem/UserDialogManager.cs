@@ -16,13 +16,6 @@ namespace TellaRel.UserDialogSystem
             {
                 // Providers may sit on inactive objects; they only wait there until asked.
                 var provider = GetComponentInChildren<UserDialogProvider<T>>(true);
-                if (provider == null)
-                {
-                    observer.OnError(new InvalidOperationException(
-                        $"No {nameof(UserDialogProvider<T>)} for {typeof(T).Name} under {name}"));
-                    return Disposable.Empty;
-                }
-
                 return provider.Enqueue(observer, parameters);
             });
         }

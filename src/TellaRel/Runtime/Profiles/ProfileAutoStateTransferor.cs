@@ -26,7 +26,7 @@ namespace TellaRel.Runtime.Profiles
         public bool TryAutoStateTransfer(IProfile profile)
         {
             var temporaryProfile = new Profile();
-            if (profile == null || profile.Id == temporaryProfile.Id || profile.Id == defaultProfileId)
+            if (profile.Id == temporaryProfile.Id || profile.Id == defaultProfileId)
             {
                 return false;
             }

@@ -4,6 +4,5 @@ namespace VALROVIA.Backend.Browser
     {
         void OpenURL(string url);
         void Dismiss();
-        void ClearBrowsingData();
     }
 }

@@ -5,7 +5,5 @@ namespace VALROVIA.Backend.Browser
     /// </summary>
     public interface IBrowserWithGoogleSignIn : IBrowser
     {
-        void NotifyGoogleAuthToken(string token, string email);
-        void NotifyGoogleAuthError(string authError);
     }
 }

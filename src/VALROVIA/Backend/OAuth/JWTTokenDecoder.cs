@@ -12,20 +12,9 @@ namespace VALROVIA.Backend.OAuth
     {
         public static string ExtractUserIDFromToken(string token)
         {
-            var parts = token?.Split('.');
-            if (parts == null || parts.Length < 2)
-            {
-                throw new FormatException("The access token is not a JWT.");
-            }
-
+            var parts = token.Split('.');
             var payload = JObject.Parse(Encoding.UTF8.GetString(DecodeBase64Url(parts[1])));
-            var userId = (string)payload["sub"];
-            if (string.IsNullOrEmpty(userId))
-            {
-                throw new FormatException("The access token names no user (no sub claim).");
-            }
-
-            return userId;
+            return (string)payload["sub"];
         }
 
         private static byte[] DecodeBase64Url(string text)

@@ -70,11 +70,6 @@ namespace VALROVIA.Backend.OAuth
             {
                 await request.SendWebRequest();
                 var token = JsonConvert.DeserializeObject<AuthorizationToken>(request.downloadHandler.text);
-                if (token == null || string.IsNullOrEmpty(token.AccessToken))
-                {
-                    throw new Exception("The token endpoint answered without an access token.");
-                }
-
                 // The lifetime counts from when the token arrived.
                 token.Refresh(token);
                 return token;

@@ -155,7 +155,7 @@ namespace VALROVIA.Backend.OAuth
         {
             parameters = null;
             var redirectUri = baseManager.Settings.redirectUri;
-            if (string.IsNullOrEmpty(url) || !url.StartsWith(redirectUri, StringComparison.OrdinalIgnoreCase))
+            if (!url.StartsWith(redirectUri, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -175,7 +175,7 @@ namespace VALROVIA.Backend.OAuth
 
                 try
                 {
-                    var error = JsonConvert.DeserializeObject<RalvaniaBackendException>(webRequestError.Text ?? "");
+                    var error = JsonConvert.DeserializeObject<RalvaniaBackendException>(webRequestError.Text);
                     if (error != null)
                     {
                         return "the sign-in server refused the request (Error #" + error.errorCode + ")";
