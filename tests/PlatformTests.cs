@@ -86,6 +86,8 @@ namespace Security.Tests
             string prod = null;
             game.Start(beforeLoad: () =>
             {
+                // Offline, so the start sends nothing to the rewritten hosts.
+                Application.internetReachability = NetworkReachability.NotReachable;
                 var backend = Resources.Load<TellaRelProductSettings>("TellaRelProductSettings").BackendSettings;
                 backend.BackendEnvironment = BackendEnvironment.PROD;
                 prod = JsonUtility.ToJson(backend);
