@@ -102,13 +102,14 @@ namespace Security.Tests
             game.Until(() => menu.Failed, "the cancelled attempt");
             Assert.False(game.Manager.LoginAccessController.LoggedIn);
 
-            // A failed sign-in shows its message, and Retry starts a new attempt.
+            // A failed sign-in shows the localized message, logs the error, and Retry starts a new attempt.
             menu.Open(game, true, true, false);
             game.Click("Ok");
             game.Until(() => game.Logged("opening the sign-in page"), "the browser");
             var state = game.Log.Last(line => line.Contains("/oauth/authorize")).Split("state=")[1].Split('&')[0];
             EngineHost.OpenDeepLink("tellarel://oauth/callback?error=access_denied&state=" + state);
-            game.Until(() => game.Text("Error")?.Contains("access_denied") == true, "the error");
+            game.Until(() => game.Text("Error") == game.Manager.LocalizeText("generic_error_unexpected_message"), "the error");
+            Assert.True(game.Logged("OnFailedAuthentication: System.Exception: Sign-in was not completed: access_denied"));
             Assert.False(game.Shown("LoginSpinner"));
             var attempts = game.Log.Count(line => line.Contains("opening the sign-in page"));
             game.Click("Retry");

@@ -118,8 +118,7 @@ namespace TellaRel.Login
         private void OnFailedAuthentication(string error)
         {
             Debug.Log($"LoginScreenController.OnFailedAuthentication: {error}");
-            // The error is an exception's text, not for the user's eyes.
-            Screen.ShowError(error);
+            Screen.ShowError(Manager.LocalizeText("generic_error_unexpected_message"));
         }
 
         private void OnRetry()
