@@ -152,10 +152,10 @@ namespace Security.Tests
             Assert.IsType<NoAccessException>(game.Await(manager.AccessService.CheckAccessToGame()));
             Assert.False(manager.Session.Data.hadAccessToGameLastTimeOnline);
 
-            StoreStandIn.AddPurchase("tellarel.lifetime", ProductType.NonConsumable, "receipt-lifetime");
+            CodelessIAPStoreListener.Instance.StoreController.products.AddPurchase("tellarel.lifetime", ProductType.NonConsumable, "receipt-lifetime");
             Assert.Null(game.Await(manager.AccessService.CheckAccessToGame()));
             Assert.Equal(AccessType.OneTimePurchase, manager.Session.Data.accessType);
-            StoreStandIn.AddPurchase("tellarel.monthly", ProductType.Subscription, "receipt-monthly");
+            CodelessIAPStoreListener.Instance.StoreController.products.AddPurchase("tellarel.monthly", ProductType.Subscription, "receipt-monthly");
             Assert.Null(game.Await(manager.AccessService.CheckAccessToGame()));
             Assert.Equal(AccessType.Subscription, manager.Session.Data.accessType);
             Assert.Empty(game.Backend.Receipts);
@@ -180,7 +180,7 @@ namespace Security.Tests
             Assert.Null(manager.Session.Data.cachedStudentPassFeatureCoupon);
 
             // A real account's purchases go to the backend.
-            StoreStandIn.AddPurchase("tellarel.monthly", ProductType.Subscription, "receipt-monthly");
+            CodelessIAPStoreListener.Instance.StoreController.products.AddPurchase("tellarel.monthly", ProductType.Subscription, "receipt-monthly");
             SignInAliceInsteadOfTheGuest(game);
             Assert.Equal(AccessType.Subscription, manager.Session.Data.accessType);
             game.Until(() => game.Backend.Receipts.Any(receipt => receipt.Body.Contains("receipt-monthly")), "the receipt");

@@ -1,4 +1,4 @@
-// Stand-in for Unity's CrashReportHandler, UnityEngine.Assertions, Unity Gaming Services core and Unity IAP (they can't be had here): crash metadata in memory, assertions that throw, a store that answers unpaid unless a test calls AddPurchase.
+// Stand-in for Unity's CrashReportHandler, UnityEngine.Assertions, Unity Gaming Services core and Unity IAP (they can't be had here): crash metadata in memory, assertions that throw, a store that answers unpaid unless a test calls its products' AddPurchase.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -99,19 +99,38 @@ namespace UnityEngine.Purchasing
         public bool hasReceipt => !string.IsNullOrEmpty(receipt);
     }
 
-    /// <summary>The device's store account: the products it holds a purchase for.</summary>
-    public static class StoreStandIn
+    public interface IStoreController
     {
-        private static readonly List<Product> products = new();
+        ProductCollection products { get; }
+    }
 
-        public static IEnumerable<Product> Products => products.ToArray();
+    /// <summary>The device's store account: the products it holds a purchase for.</summary>
+    public class ProductCollection
+    {
+        private readonly List<Product> products = new();
 
-        public static void AddPurchase(string productId, ProductType type, string receipt)
+        public Product[] all => products.ToArray();
+
+        /// <summary>Not Unity's: a purchase made on the device, which only a test's own call adds.</summary>
+        public void AddPurchase(string productId, ProductType type, string receipt)
         {
             products.RemoveAll(p => p.definition.id == productId);
             products.Add(new Product(new ProductDefinition(productId, type), receipt));
         }
+    }
 
-        internal static void ResetState() => products.Clear();
+    /// <summary>Unity IAP's codeless listener, initialized with an empty store.</summary>
+    public class CodelessIAPStoreListener
+    {
+        private sealed class StoreControllerStandIn : IStoreController
+        {
+            public ProductCollection products { get; } = new();
+        }
+
+        public static CodelessIAPStoreListener Instance { get; private set; } = new();
+
+        public IStoreController StoreController { get; } = new StoreControllerStandIn();
+
+        internal static void ResetState() => Instance = new CodelessIAPStoreListener();
     }
 }

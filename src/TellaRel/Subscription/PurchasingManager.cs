@@ -15,6 +15,8 @@ namespace TellaRel.Subscription
     {
         private readonly TellaRelServiceBackend backend;
 
+        private static Product[] Products => CodelessIAPStoreListener.Instance.StoreController.products.all;
+
         public PurchasingManager(TellaRelServiceBackend backend)
         {
             this.backend = backend;
@@ -42,7 +44,7 @@ namespace TellaRel.Subscription
         /// </summary>
         public void SaveReceiptToBackend()
         {
-            var products = StoreStandIn.Products
+            var products = Products
                 .Where(p => p.hasReceipt && (p.definition.type == ProductType.Subscription || p.definition.type == ProductType.NonConsumable))
                 .ToList();
             foreach (var product in products)
@@ -68,7 +70,7 @@ namespace TellaRel.Subscription
         {
             return Observable.Create<bool>(observer =>
             {
-                observer.OnNext(StoreStandIn.Products.Any(p => p.definition.type == type && p.hasReceipt));
+                observer.OnNext(Products.Any(p => p.definition.type == type && p.hasReceipt));
                 observer.OnCompleted();
                 return Disposable.Empty;
             });
