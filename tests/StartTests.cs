@@ -34,6 +34,14 @@ namespace Security.Tests
             Assert.True(game.Manager.Session.Data.IsStubUser);
             Assert.Equal(AccessType.None, game.Manager.Session.Data.accessType);
             Assert.Null(game.Button("Game"));
+
+            // Signed out, the intro signs in the guest left in the shared keystore instead of making another.
+            var guest = game.Manager.LoginAccessController.CurrentUserID;
+            Assert.Null(game.Await(game.Manager.LoginAccessController.Logout()));
+            game.Manager.GoToTellaRelIntro();
+            game.Until(() => game.Logged("Stub user found in shared login") && game.Button("LoginOrSignup") != null, "the guest from the keystore");
+            Assert.Equal(guest, game.Manager.LoginAccessController.CurrentUserID);
+            Assert.Null(game.Backend.FindUserByUsername("stub_user_2"));
         }
 
         [Fact]
@@ -170,6 +178,10 @@ namespace Security.Tests
                 Assert.Null(game.Await(manager.LoginService.LoginWithSharedLoginUser(guest)));
                 Assert.Equal(expected, manager.Session.Data.accessType);
             }
+            // An expired subscription or coupon gives nothing: beside the feature, that alone counts.
+            game.Backend.GrantSubscription(guest.uuid, "tellarel.monthly", DateTime.UtcNow.AddDays(-1));
+            game.Backend.GrantStudentPassCoupon(guest.uuid, "tellarel_game", "EXPIRED", DateTime.UtcNow.AddDays(-1));
+            SignInAgain(AccessType.None);
             game.Backend.GrantFeature(guest.uuid, "tellarel_game");
             SignInAgain(AccessType.OneTimePurchase);
             game.Backend.GrantStudentPassCoupon(guest.uuid, "tellarel_game", "CLASS1", DateTime.UtcNow.AddDays(30));
