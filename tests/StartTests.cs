@@ -1,8 +1,11 @@
 using System;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Ralvania.Profiles;
 using Ralvania.Profiles.Synchronization;
 using TellaRel;
+using TellaRel.Login;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using Xunit;
@@ -42,6 +45,15 @@ namespace Security.Tests
             game.Until(() => game.Logged("Stub user found in shared login") && game.Button("LoginOrSignup") != null, "the guest from the keystore");
             Assert.Equal(guest, game.Manager.LoginAccessController.CurrentUserID);
             Assert.Null(game.Backend.FindUserByUsername("stub_user_2"));
+
+            // A guest there that the backend refuses is passed over for a new one after the alert.
+            Assert.Null(game.Await(game.Manager.LoginAccessController.Logout()));
+            var refused = game.Manager.LoginAccessController.GetUsersFromSharedKeystore(true, "PROD").stubUsers.Single();
+            refused.oauth.device_secret = "revoked";
+            ((ILoginAccessWithSharedKeystoreController)game.Manager.LoginAccessController).AddUserToSharedKeystore(refused);
+            game.Manager.GoToTellaRelIntro();
+            game.Click("Ok");
+            game.Until(() => game.Backend.FindUserByUsername("stub_user_2") != null && game.Button("LoginOrSignup") != null, "a new guest");
         }
 
         [Fact]
@@ -90,6 +102,17 @@ namespace Security.Tests
                 played.Start(beforeLoad: () => Application.internetReachability = NetworkReachability.NotReachable);
                 played.Until(() => played.Logged("Start game session"), "the game offline");
                 Assert.True(played.Logged("Analytics event: Start-up screen {Reason=Lack of connectivity}"));
+            }
+
+            // A guest that can't be made (the backend is down) is tried again once the network is back.
+            using (var down = new Game())
+            {
+                down.Backend.Stop();
+                down.Start();
+                down.Until(() => down.Logged("LoginService.HandleFailedLogin"), "the failed guest");
+                Application.internetReachability = NetworkReachability.NotReachable;
+                down.Click("Ok");
+                down.Until(() => down.Logged("ShowNoConnectionPopup"), "the network alert");
             }
 
             using var game = new Game();
@@ -187,6 +210,7 @@ namespace Security.Tests
             game.Backend.GrantStudentPassCoupon(guest.uuid, "tellarel_game", "CLASS1", DateTime.UtcNow.AddDays(30));
             SignInAgain(AccessType.StudentPass);
             Assert.Equal("CLASS1", manager.Session.Data.cachedStudentPassFeatureCoupon.code);
+            Assert.Equal("CLASS1", (string)JObject.Parse(File.ReadAllText(Path.Combine(game.DataPath, "session.json")))["cachedStudentPassFeatureCoupon"]["code"]);
             game.Backend.GrantSubscription(guest.uuid, "tellarel.monthly", DateTime.UtcNow.AddDays(30));
             SignInAgain(AccessType.Subscription);
             Assert.Null(manager.Session.Data.cachedStudentPassFeatureCoupon);

@@ -107,7 +107,7 @@ namespace TellaRel
             Debug.Log($"{nameof(AccessService)}.{nameof(OnAccessFound)} accessType: {accessType}");
             
             // The cached coupon is cleared for any non-student type. CheckStudentPassPresent sets
-            // it only after this call, so this order must stay.
+            // it before this call, so the session saved below holds it.
             if(accessType != AccessType.StudentPass){
 	            session.Data.cachedStudentPassFeatureCoupon = null;
             }
@@ -173,8 +173,8 @@ namespace TellaRel
 		       StudentPassFeatureCoupon validCoupon = userData.GetValidStudentPassFeatureCoupon();
 		       if (validCoupon!=null){
 			        Debug.Log("OnBackendUserDataReturned Has Valid StudentPass");
-			        OnAccessFound(AccessType.StudentPass);
 			        session.Data.cachedStudentPassFeatureCoupon = validCoupon;
+			        OnAccessFound(AccessType.StudentPass);
 			        return true;
 		        }
 	       }

@@ -269,16 +269,17 @@ namespace TellaRel
 		}
 
 		/// <summary>
-		/// Reuses the first stub user in the shared keystore before making a new one. Both failure
-		/// paths call this method again with no delay and no retry limit.
+		/// Reuses the first stub user in the shared keystore before making a new one; after that
+		/// user fails to log in, a new one is made. A failed creation waits for the network before
+		/// it tries again.
 		/// </summary>
-		private async UniTaskVoid LoadOrCreateStubUser()
+		private async UniTaskVoid LoadOrCreateStubUser(bool createNew = false)
 		{
 			//Load existing stub user from shared login, if exists
 			Debug.Log("LoadOrCreateStubUser");
 			var usersInSharedLogin = manager.LoginAccessController.GetUsersFromSharedKeystore(false,
 				manager.BackendSettings.BackendEnvironment.ToString());
-			var userToLoad = usersInSharedLogin.stubUsers.FirstOrDefault();
+			var userToLoad = createNew ? null : usersInSharedLogin.stubUsers.FirstOrDefault();
 			if (userToLoad != null)
 			{
 				Debug.Log("Stub user found in shared login. Try login with the shared stub user.");
@@ -302,7 +303,7 @@ namespace TellaRel
 				}
 				catch (Exception)
 				{
-					LoadOrCreateStubUser().Forget();
+					manager.InternetGate.EnsureInternetReachable(() => LoadOrCreateStubUser().Forget());
 				}
 			}
 		}
@@ -317,7 +318,7 @@ namespace TellaRel
 			}
 			catch (Exception)
 			{
-				LoadOrCreateStubUser().Forget();
+				LoadOrCreateStubUser(createNew: true).Forget();
 			}
 		}
 
