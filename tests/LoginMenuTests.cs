@@ -8,6 +8,7 @@ using TellaRel;
 using TellaRel.Login;
 using UnityEngine;
 using UnityEngine.CrashReportHandler;
+using VALROVIA.Backend.Authenticator;
 using VALROVIA.TorbeRia;
 using Xunit;
 
@@ -80,6 +81,7 @@ namespace Security.Tests
             Assert.Equal("alice", keystore.users.Single().username);
             Assert.DoesNotContain(keystore.stubUsers, user => user.uuid == guest);
             Assert.False(game.Manager.Session.Data.IsStubUser);
+            Assert.True(game.Manager.LoginAccessController.PreviousUserWasStubUser);
         }
 
         [Fact]
@@ -159,6 +161,10 @@ namespace Security.Tests
             using var game = new Game().StartAsGuest();
             var keystore = (LoginAccessControllerProxy)game.Manager.LoginAccessController;
             Assert.Single(keystore.GetUsersFromSharedKeystore(true, "PROD").stubUsers);
+            IAuthenticator handed = null;
+            keystore.OnAuthenticatorSet += authenticator => handed = authenticator;
+            keystore.SetTokenAndUser(game.Manager.Session.Data.token);
+            Assert.NotNull(handed);
 
             // Swapped, the proxy forwards to the new controller and its storage.
             var storage = new SharedLoginStorageStub("");

@@ -217,7 +217,7 @@ namespace TellaRel
                 }
                 // Stored before the session is updated so later flows can tell that the account
                 // was upgraded from a stub.
-                manager.LoginAccessController.PreviousUserWasStubUser = userData.user.IsStub();
+                manager.LoginAccessController.PreviousUserWasStubUser = manager.Session.Data.IsStubUser;
                 manager.Session.Data.userData = userData;
                 manager.Session.Save();
             }

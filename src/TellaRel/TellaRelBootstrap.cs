@@ -49,8 +49,6 @@ namespace TellaRel
             manager.ProfileStateManagerFactory = profileStateManagerFactory;
             manager.ProfileSynchronizerManager = new ProfileSynchronizerManager();
 
-            // The service subscribes to the proxy before the proxy gets its provider: the proxy only
-            // forwards to the handlers present when the provider is set.
             var loginAccessController = new LoginAccessControllerProxy();
             var service = new TellaRelServiceBackend(manager.BackendSettings, loginAccessController);
             ISharedLoginStorage sharedLoginStorage = Application.isEditor

@@ -26,15 +26,14 @@ namespace TellaRel.Login
             {
                 if (authenticatorProviderImplementation != null)
                 {
-                    authenticatorProviderImplementation.OnAuthenticatorSet -= OnAuthenticatorSet;
+                    authenticatorProviderImplementation.OnAuthenticatorSet -= ForwardAuthenticatorSet;
                 }
 
                 authenticatorProviderImplementation = value;
                 if (authenticatorProviderImplementation != null)
                 {
-                    // OnAuthenticatorSet is passed as a delegate, so only the handlers present now
-                    // are forwarded; handlers added later are not.
-                    authenticatorProviderImplementation.OnAuthenticatorSet += OnAuthenticatorSet;
+                    // Forwarded through a method, so handlers added to the proxy later are reached too.
+                    authenticatorProviderImplementation.OnAuthenticatorSet += ForwardAuthenticatorSet;
                 }
             }
         }
@@ -43,8 +42,13 @@ namespace TellaRel.Login
         {
             if (authenticatorProviderImplementation != null)
             {
-                authenticatorProviderImplementation.OnAuthenticatorSet -= OnAuthenticatorSet;
+                authenticatorProviderImplementation.OnAuthenticatorSet -= ForwardAuthenticatorSet;
             }
+        }
+
+        private void ForwardAuthenticatorSet(IAuthenticator authenticator)
+        {
+            OnAuthenticatorSet?.Invoke(authenticator);
         }
 
         /// <summary>

@@ -130,7 +130,9 @@ namespace TellaRel.Login{
             
             try
             {
-                SharedLoginUsersList usersList = JsonUtility.FromJson<SharedLoginUsersList>(usersListJson);
+                // An empty store parses to null; it is read as an empty list.
+                SharedLoginUsersList usersList = JsonUtility.FromJson<SharedLoginUsersList>(usersListJson)
+                    ?? new SharedLoginUsersList(new SharedLoginUser[] { }, new SharedLoginUser[] { });
 
                 // Missing arrays in the JSON are replaced with empty ones, so callers can use
                 // Length and Count without null checks.

@@ -92,11 +92,14 @@ namespace TellaRel.Login{
             } catch(Exception e)
             {
                 Debug.LogException(e);
-                // When web login is skipped, a failure here invokes neither callback.
                 if(!SkipWebLogin)
                 {
                     //  Go to web login
                     GoToWebLoginParentGate();
+                }
+                else
+                {
+                    OnLoginFailed();
                 }
             }
         }
