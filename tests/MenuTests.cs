@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using Cysharp.Threading.Tasks;
 using Ralvania.Profiles;
 using Ralvania.Profiles.Synchronization;
 using TellaRel;
 using TellaRel.BrowserDialog;
+using TellaRel.Login;
 using TellaRel.Runtime.Login.Utilities;
 using UniRx;
 using UnityEngine;
@@ -197,6 +200,10 @@ namespace Security.Tests
             game.Until(() => game.Text("Message")?.Contains("alice") == true, "the confirmation");
             game.Click("Cancel");
             Offline(true);
+            // Without a force logout, a logout that failed is thrown to the caller.
+            Assert.IsType<LoginAccessException>(game.Await(manager.LoginAccessController.LogoutWithUserDialog(manager.UserDialogManager, "alice", allowedRetries: 0),
+                () => game.Button("Ok")?.onClick.Invoke()));
+            Assert.True(manager.LoginAccessController.LoggedIn);
             Press(game, "Logout");
             game.Click("Ok");
             game.Until(() => game.Text("OkLabel") == "Retry", "the retry prompt");
@@ -272,6 +279,12 @@ namespace Security.Tests
             Assert.Equal((ScreenOrientation.LandscapeLeft, false), (Screen.orientation, Screen.autorotateToPortrait));
             Assert.Contains(Object.FindObjectsOfType<View>(), view => view.name == "TransitionSpinner");
             game.Until(() => game.SceneLoaded("TellaRelAppsHub") && !game.SceneLoaded("TellaRelSubscriptionMenu") && !Moving, "the apps hub");
+
+            // A cancelled or failed transition is taken down too.
+            var cancel = new CancellationTokenSource();
+            SceneTransitioner.Start((token, progress) => { cancel.Cancel(); return UniTask.CompletedTask; }, cancel.Token);
+            SceneTransitioner.Start((token, progress) => throw new InvalidOperationException("no scene"));
+            game.Until(() => !Moving, "the transitions to end");
         }
 
         [Fact]

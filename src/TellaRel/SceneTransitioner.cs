@@ -99,21 +99,26 @@ namespace TellaRel
        {
               // The token is linked so the transition stops if the caller cancels it or the object
               // is destroyed.
-              var cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, this.GetCancellationTokenOnDestroy());
+              using var cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, this.GetCancellationTokenOnDestroy());
 
-              spinnerScreen.SetVisible(true);
-              await UniTask.Delay(350, cancellationToken: cancellationToken.Token);
+              try
+              {
+                     spinnerScreen.SetVisible(true);
+                     await UniTask.Delay(350, cancellationToken: cancellationToken.Token);
 
-              // A cancelled task is swallowed here, but the delays after it use the same token. In
-              // that case they throw, and Destroy is not reached.
-              await task.Invoke(cancellationToken.Token, progress).SuppressCancellationThrow();
+                     // A cancelled task is swallowed here, but the delays after it use the same token
+                     // and throw; the finally below still removes the transitioner.
+                     await task.Invoke(cancellationToken.Token, progress).SuppressCancellationThrow();
 
-              await UniTask.Delay(TimeSpan.FromSeconds(pause), cancellationToken: cancellationToken.Token);
+                     await UniTask.Delay(TimeSpan.FromSeconds(pause), cancellationToken: cancellationToken.Token);
 
-              spinnerScreen.SetVisible(false);
-              await UniTask.Delay(300, cancellationToken: cancellationToken.Token);
-
-              Destroy(gameObject);
+                     spinnerScreen.SetVisible(false);
+                     await UniTask.Delay(300, cancellationToken: cancellationToken.Token);
+              }
+              finally
+              {
+                     Destroy(gameObject);
+              }
        }
     }
 }

@@ -108,7 +108,8 @@ namespace TellaRel.Runtime.Login.Utilities
         /// <summary>
         /// Confirms with the user, then logs out. A LoginAccessException leads to up to
         /// allowedRetries retry prompts and, when allowForceQuit is set, a final force-logout
-        /// prompt. Declining any prompt throws OperationCanceledException. The return value is
+        /// prompt. Declining any prompt throws OperationCanceledException; without force logout,
+        /// the LoginAccessException is thrown once the retries are used up. The return value is
         /// always null.
         /// </summary>
         public static async UniTask<string> LogoutWithUserDialog(this ILoginAccessController controller
@@ -219,6 +220,10 @@ namespace TellaRel.Runtime.Login.Utilities
                         // This call does not pass the cancellation token, so once the user has
                         // confirmed, cancellation does not stop the forced logout.
                         await controller.Logout(forceLogout: true);
+                    }
+                    else
+                    {
+                        throw;
                     }
                 }
                 finally
