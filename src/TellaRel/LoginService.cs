@@ -89,11 +89,11 @@ namespace TellaRel
                             errorMessage += webRequestError.Message;
                         }
                     }
-                    catch (Exception e2)
+                    catch (Exception parseError)
                     {
                         // Returns so HandleFailedLogin is not called twice; it always throws, so
                         // this return is not reached anyway.
-                        await HandleFailedLogin(errorMessage, e2);
+                        await HandleFailedLogin(errorMessage, parseError);
                         return;
                     }
                 }

@@ -99,21 +99,21 @@ namespace TellaRel
        {
               // The token is linked so the transition stops if the caller cancels it or the object
               // is destroyed.
-              using var cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, this.GetCancellationTokenOnDestroy());
+              using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, this.GetCancellationTokenOnDestroy());
 
               try
               {
                      spinnerScreen.SetVisible(true);
-                     await UniTask.Delay(350, cancellationToken: cancellationToken.Token);
+                     await UniTask.Delay(350, cancellationToken: linkedTokenSource.Token);
 
                      // A cancelled task is swallowed here, but the delays after it use the same token
                      // and throw; the finally below still removes the transitioner.
-                     await task.Invoke(cancellationToken.Token, progress).SuppressCancellationThrow();
+                     await task.Invoke(linkedTokenSource.Token, progress).SuppressCancellationThrow();
 
-                     await UniTask.Delay(TimeSpan.FromSeconds(pause), cancellationToken: cancellationToken.Token);
+                     await UniTask.Delay(TimeSpan.FromSeconds(pause), cancellationToken: linkedTokenSource.Token);
 
                      spinnerScreen.SetVisible(false);
-                     await UniTask.Delay(300, cancellationToken: cancellationToken.Token);
+                     await UniTask.Delay(300, cancellationToken: linkedTokenSource.Token);
               }
               finally
               {

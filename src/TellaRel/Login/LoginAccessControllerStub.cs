@@ -12,10 +12,10 @@ namespace TellaRel.Login{
     public class LoginAccessControllerStub : ILoginAccessController, ILoginAccessWithSharedKeystoreController
     {
         /// <summary>
-        /// Every token this class produces carries this same ID token, so nothing downstream can
+        /// Every token this class produces carries this same access token, so nothing downstream can
         /// tell one fake sign-in from another.
         /// </summary>
-        private const string FAKE_ID_TOKEN = "<FAKE_ID_TOKEN>";
+        private const string FAKE_ACCESS_TOKEN = "<FAKE_ID_TOKEN>";
 
         private string userId = "UserStub";
         private string previousUserID = "";
@@ -55,7 +55,7 @@ namespace TellaRel.Login{
             if (LoggedIn)
             {
                 // Fixed values, including the expiry of 1234; refreshing does not change LoggedIn.
-                var result = new AuthorizationToken(FAKE_ID_TOKEN,1234, "dummyRefreshToken", "dummyScope", "dummyTokenType");
+                var result = new AuthorizationToken(FAKE_ACCESS_TOKEN,1234, "dummyRefreshToken", "dummyScope", "dummyTokenType");
                 OnSuccessfulAuthentication?.Invoke(result);
                 return UniTask.FromResult(result);
             }
@@ -72,7 +72,7 @@ namespace TellaRel.Login{
             {
                 // Set before the event fires so that handlers already read LoggedIn as true.
                 LoggedIn = true;
-                var result = new AuthorizationToken(FAKE_ID_TOKEN, 1234, "dummyRefreshToken", "dummyScope", "dummyTokenType");
+                var result = new AuthorizationToken(FAKE_ACCESS_TOKEN, 1234, "dummyRefreshToken", "dummyScope", "dummyTokenType");
                 OnSuccessfulAuthentication?.Invoke(result);
                 return UniTask.FromResult(result);
             }

@@ -6,7 +6,7 @@ namespace VALROVIA.TorbeRia
     /// </summary>
     public class SharedLoginStorageStub : ISharedLoginStorage
     {
-	    private string status = "";
+	    private string usersListJson = "";
 	    /// <summary>
 	    /// This sample JSON is not referenced by any member, so it never changes what
 	    /// GetUsersListJson returns.
@@ -30,17 +30,17 @@ namespace VALROVIA.TorbeRia
 								}";
         
         public SharedLoginStorageStub(string sharedLoginJsonUsersList){
-	        status = sharedLoginJsonUsersList;
+	        usersListJson = sharedLoginJsonUsersList;
         }
 
         public string GetUsersListJson()
         {
-            return status;
+            return usersListJson;
         }
 
         public void SetUsersListJson(string jsonString)
         {
-            status = jsonString;
+            usersListJson = jsonString;
         }
     }
 }

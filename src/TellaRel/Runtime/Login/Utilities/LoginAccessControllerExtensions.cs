@@ -181,14 +181,14 @@ namespace TellaRel.Runtime.Login.Utilities
                             await controller.Logout(cancellationToken);
                             return null;
                         }
-                        catch (Exception login)
+                        catch (Exception logoutError)
                         {
                             allowedRetries--;
                             // When force quit is allowed, the last error dialog is skipped because
                             // the force-logout prompt follows.
                             if (allowedRetries == 0 && !allowForceQuit)
                             {
-                                await userDialog.DisplayLoginAccessErrorMessage(LogOut, login,
+                                await userDialog.DisplayLoginAccessErrorMessage(LogOut, logoutError,
                                     cancellationToken: cancellationToken);
                             }
                         }
