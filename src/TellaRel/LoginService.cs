@@ -72,7 +72,7 @@ namespace TellaRel
                 // The method tag is appended so the logged and shown message names the path that
                 // failed.
                 var errorMessage = e.Message + "   [CreateStubUser] ";
-                if (e is Cysharp.Threading.Tasks.UnityWebRequestException webRequestError)
+                if (e is UnityWebRequestException webRequestError)
                 {
                     // The error body may not be JSON; if parsing fails, the failure is reported
                     // with the parse exception instead of the original one.
@@ -238,10 +238,7 @@ namespace TellaRel
             try
             {
                 var synchronizationTasks = manager.ProfileManager.ToList().Select(p =>
-                {
-                    var result = manager.ProfileManager.Synchronize(p, cancellationToken);
-                    return result;
-                });
+                    manager.ProfileManager.Synchronize(p, cancellationToken));
 
                 // Per-profile failures come back as results, not exceptions, so they are checked
                 // one by one below.

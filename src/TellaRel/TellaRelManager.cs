@@ -130,8 +130,7 @@ namespace TellaRel
 
         private async UniTask InitializeUnityGamingServices()
         {
-            var environment = "production";
-            await UnityServices.InitializeAsync(new InitializationOptions().SetEnvironmentName(environment));
+            await UnityServices.InitializeAsync(new InitializationOptions().SetEnvironmentName("production"));
         }
 
         private void HandleDeeplinkLaunchUrl()

@@ -17,15 +17,13 @@ namespace VALROVIA.Backend.Browser
         {
 	        Debug.Log("AndroidBrowserChromeCustomTabs.OpenURL:"+url);
 	        
-            var methodName = "showWebView";
-                
             var webViewParams = new List<object>();
 		    webViewParams.Add(url);
 		    webViewParams.Add(autoClose);
 		    
 		    // showWebView is called with (activity, url, autoClose). The fullscreen argument is
 		    // not forwarded.
-		    CallPluginMethod(methodName, webViewParams,true);
+		    CallPluginMethod("showWebView", webViewParams,true);
         }
 
         public void Dismiss()
