@@ -12,8 +12,8 @@ namespace TellaRel.Login{
     public class LoginAccessControllerStub : ILoginAccessController, ILoginAccessWithSharedKeystoreController
     {
         /// <summary>
-        /// Every token this class produces carries this same access token, so nothing downstream can
-        /// tell one fake sign-in from another.
+        /// Every token this class produces carries this same access token, so nothing downstream
+        /// can tell one fake sign-in from another.
         /// </summary>
         private const string FAKE_ACCESS_TOKEN = "<FAKE_ID_TOKEN>";
 
